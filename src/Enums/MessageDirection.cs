@@ -1,0 +1,8 @@
+namespace GarlaVia.Enums
+{
+    public enum MessageDirection
+    {
+        In,
+        Out
+    }
+}

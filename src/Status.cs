@@ -1,0 +1,10 @@
+using System;
+
+[Serializable]
+public enum Status
+{
+    ERROR,
+    RECEIVED,
+    PROCESSED,
+    CREATED,
+}
