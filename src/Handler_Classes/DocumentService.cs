@@ -83,8 +83,8 @@ namespace GarlaVia.Handler_Classes
                 //Create a new OxalisHandler
                 MySQLHandler OxalisDB = new MySQLHandler(mysqlInfo, configuration);
                 string direction = "";
-                // Any direction other than Inbox is treated as OUT.
-                if (inorout == MessageDirection.Inbox)
+                // Any direction other than In is treated as OUT.
+                if (inorout == MessageDirection.In)
                     direction = "IN";
                 else
                     direction = "OUT";

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using ClosedXML.Excel;
 using Newtonsoft.Json;
 using GarlaVia;
 

@@ -1,15 +1,11 @@
 using MySql.Data;
 using MySql.Data.MySqlClient;
-using GarlaVia.Models.OxalisDBContext;
 using GarlaVia.Object_Classes;
-using static GarlaVia.Object_Classes.CommonEnumsAndStatus;
 using System.Threading.Channels;
 using MySqlX.XDevAPI.Common;
 using System.Xml.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
-using GarlaVia.Object_Classes.CustomExceptions;
-using GarlaVia.Object_Classes.OxalisMessages;
 using Microsoft.EntityFrameworkCore;
 using System.Reflection.PortableExecutable;
 using System.Text;

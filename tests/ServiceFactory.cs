@@ -1,0 +1,18 @@
+using GarlaVia;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Backend.Tests;
+
+/// <summary>
+/// The service started by its own Program, with its log folder in a fresh temporary folder.
+/// </summary>
+public class ServiceFactory : WebApplicationFactory<Program>
+{
+    public string LogFolder { get; } = Directory.CreateTempSubdirectory("backend-logs").FullName;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("LogFolder", LogFolder);
+    }
+}
