@@ -15,4 +15,10 @@ public class ServiceFactory : WebApplicationFactory<Program>
     {
         builder.UseSetting("LogFolder", LogFolder);
     }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        if (Directory.Exists(LogFolder)) Directory.Delete(LogFolder, true);
+    }
 }

@@ -99,7 +99,7 @@ namespace GarlaVia.StartupConfigs
         private static List<string> GetSchemas(string server, string user, string password, string port)
         {
             var schemas = new List<string>();
-            var connectionString = $"Server={server};User={user};Password={password};SslMode=None;Database=information_schema;Port={port};";
+            var connectionString = $"Server={server};User={user};Password={password};SslMode=Disabled;Database=information_schema;Port={port};";
             using (var connection = new MySqlConnection(connectionString))
             {
                 connection.Open();

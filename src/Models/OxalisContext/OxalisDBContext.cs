@@ -91,7 +91,7 @@ public class OxalisDBContext : DbContext
             entity.Property(e => e.MessageUUID).HasColumnName("message_uuid").HasMaxLength(64);
             entity.Property(e => e.Status).HasColumnName("status").HasMaxLength(32);
             entity.Property(e => e.DocType).HasColumnName("doc_type").HasMaxLength(512);
-            entity.HasIndex(e => e.AccountId);
+            entity.HasIndex(e => new { e.AccountId, e.MessageUUID }).IsUnique();
         });
     }
 }
