@@ -18,7 +18,7 @@ public class OxalisDatabaseTests
     [Fact]
     public async Task UpdateDocumentStatus_sets_an_inbound_status_and_refuses_an_invalid_one()
     {
-        string uuid = OxalisFixture.InsertMessage("receiver", "IN", "RECEIVED");
+        string uuid = OxalisFixture.InsertMessage("IN", "RECEIVED");
 
         var ok = await _oxalis.Post($"api/Inbox/updateDocumentStatus?messageUUID={uuid}&status=PROCESSED&navDB=Oxalis", OxalisFixture.MySqlInfoXml());
         Assert.Equal("OK", ok.Element("Status").Value);
@@ -32,7 +32,7 @@ public class OxalisDatabaseTests
     [Fact]
     public async Task GetMessageStatus_answers_the_outbound_status_or_UNSENT()
     {
-        string uuid = OxalisFixture.InsertMessage("sender", "OUT", "SENT");
+        string uuid = OxalisFixture.InsertMessage("OUT", "SENT");
 
         var sent = await _oxalis.Post($"api/Outbox/GetMessageStatus?messageUUID={uuid}&navDB=Oxalis", OxalisFixture.MySqlInfoXml());
         Assert.Equal("SENT", sent.Element("Message").Value);
@@ -45,8 +45,8 @@ public class OxalisDatabaseTests
     [Fact]
     public async Task ChangeStatus_changes_the_inbound_or_the_outbound_copy()
     {
-        string uuid = OxalisFixture.InsertMessage("sender", "OUT", "SENT");
-        OxalisFixture.InsertMessage("receiver", "IN", "RECEIVED", uuid);
+        string uuid = OxalisFixture.InsertMessage("OUT", "SENT");
+        OxalisFixture.InsertMessage("IN", "RECEIVED", uuid);
 
         await _oxalis.Post($"api/Utility/ChangeStatus?messageUUID={uuid}&status=PROCESSED&INorOut=In", OxalisFixture.MySqlInfoXml());
         Assert.Equal("PROCESSED", OxalisFixture.Status(uuid, "IN"));
@@ -59,9 +59,9 @@ public class OxalisDatabaseTests
     [Fact]
     public async Task GetNewMessages_lists_a_message_after_it_is_inserted()
     {
-        string uuid = OxalisFixture.InsertMessage("receiver", "IN", "RECEIVED");
+        string uuid = OxalisFixture.InsertMessage("IN", "RECEIVED");
         string transaction = $"<Transaction><DatabaseInfo>{OxalisFixture.MySqlInfoXml("MySQLInfo")}</DatabaseInfo>" +
-            "<OxalisLoginInfo><OxalisUsername>receiver</OxalisUsername></OxalisLoginInfo></Transaction>";
+            "<OxalisLoginInfo><OxalisUsername>direct</OxalisUsername></OxalisLoginInfo></Transaction>";
 
         var list = await _oxalis.Post("api/Utility/getnewmessages?navDB=Oxalis", transaction);
 

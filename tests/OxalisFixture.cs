@@ -63,6 +63,8 @@ public class OxalisFixture : IDisposable
         var start = new ProcessStartInfo("dotnet", $"bin/{configuration}/net10.0/OxalisStandIn.dll --urls {StandInUrl}") { WorkingDirectory = folder };
         start.Environment["ConnectionStrings__Oxalis"] = ConnectionString(Schema);
         start.Environment["DeploymentId"] = DeploymentId;
+        start.Environment["Accounts__2__Username"] = "direct";
+        start.Environment["Accounts__2__Password"] = "direct-password";
         _standIn = Process.Start(start);
         using var probe = new HttpClient();
         for (int i = 0; ; i++)
@@ -97,14 +99,14 @@ public class OxalisFixture : IDisposable
     }
 
     /// <summary>
-    /// A message of the account as Oxalis stores it; returns its UUID.
+    /// A message of the account "direct" as Oxalis stores it, without content; returns its UUID.
     /// </summary>
-    public static string InsertMessage(string username, string direction, string status, string uuid = null)
+    public static string InsertMessage(string direction, string status, string uuid = null)
     {
         uuid ??= Guid.NewGuid().ToString();
         Execute(Schema, "INSERT INTO Message (account_id, message_uuid, direction, status, sender, receiver, document_type_id, received, created_date) " +
             "SELECT id, @uuid, @direction, @status, 'iso6523-actorid-upis::0088:5790000000001', 'iso6523-actorid-upis::0088:5790000000002', 'Invoice', NOW(), NOW() FROM Account WHERE username = @username",
-            ("@uuid", uuid), ("@direction", direction), ("@status", status), ("@username", username));
+            ("@uuid", uuid), ("@direction", direction), ("@status", status), ("@username", "direct"));
         return uuid;
     }
 

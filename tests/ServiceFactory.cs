@@ -5,15 +5,22 @@ using Microsoft.AspNetCore.Mvc.Testing;
 namespace Backend.Tests;
 
 /// <summary>
-/// The service started by its own Program, with its log folder in a fresh temporary folder.
+/// The service started by its own Program, with its log folder in a fresh temporary folder and
+/// the settings given.
 /// </summary>
 public class ServiceFactory : WebApplicationFactory<Program>
 {
+    public (string Key, string Value)[] Settings { get; init; } = [];
+
     public string LogFolder { get; } = Directory.CreateTempSubdirectory("backend-logs").FullName;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseSetting("LogFolder", LogFolder);
+        foreach (var (key, value) in Settings)
+        {
+            builder.UseSetting(key, value);
+        }
     }
 
     protected override void Dispose(bool disposing)

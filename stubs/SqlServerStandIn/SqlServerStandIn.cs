@@ -86,11 +86,24 @@ namespace Microsoft.EntityFrameworkCore
         public void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData)
         {
             DbContext context = eventData.Context;
-            if (context == null || !_created.TryAdd((connection.ConnectionString, context.Model), true))
+            if (context == null || _created.ContainsKey((connection.ConnectionString, context.Model)))
             {
                 return;
             }
-            string script = context.Database.GenerateCreateScript()
+            lock (_created)
+            {
+                if (!_created.ContainsKey((connection.ConnectionString, context.Model)))
+                {
+                    CreateTables(connection, context);
+                    _created[(connection.ConnectionString, context.Model)] = true;
+                }
+            }
+        }
+
+        private static void CreateTables(DbConnection connection, DbContext context)
+        {
+            // Write-ahead logging lets a reader and a writer work at once, as on SQL Server.
+            string script = "PRAGMA journal_mode=WAL;" + context.Database.GenerateCreateScript()
                 .Replace("CREATE TABLE ", "CREATE TABLE IF NOT EXISTS ")
                 .Replace("CREATE UNIQUE INDEX ", "CREATE UNIQUE INDEX IF NOT EXISTS ")
                 .Replace("CREATE INDEX ", "CREATE INDEX IF NOT EXISTS ");
