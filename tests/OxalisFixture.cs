@@ -63,8 +63,8 @@ public class OxalisFixture : IDisposable
         var start = new ProcessStartInfo("dotnet", $"bin/{configuration}/net10.0/OxalisStandIn.dll --urls {StandInUrl}") { WorkingDirectory = folder };
         start.Environment["ConnectionStrings__Oxalis"] = ConnectionString(Schema);
         start.Environment["DeploymentId"] = DeploymentId;
-        start.Environment["Accounts__2__Username"] = "direct";
-        start.Environment["Accounts__2__Password"] = "direct-password";
+        start.Environment["Accounts__3__Username"] = "direct";
+        start.Environment["Accounts__3__Password"] = "direct-password";
         _standIn = Process.Start(start);
         using var probe = new HttpClient();
         for (int i = 0; ; i++)
