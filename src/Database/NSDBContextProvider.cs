@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using GarlaVia.Models.NS_ExchangeContext;
@@ -14,6 +15,9 @@ namespace GarlaVia.Database
         {
             var optionsBuilder = new DbContextOptionsBuilder<EdeliveryNSContext>();
             optionsBuilder.UseSqlServer(connectionString);
+            // Each ledger has its own EF service provider (see LedgerDbContextOptionsExtension), so
+            // an ERP with more than twenty companies must not be refused for having many.
+            optionsBuilder.ConfigureWarnings(warnings => warnings.Ignore(CoreEventId.ManyServiceProvidersCreatedWarning));
             ((IDbContextOptionsBuilderInfrastructure)optionsBuilder).AddOrUpdateExtension(new LedgerDbContextOptionsExtension(ledger));
             return new EdeliveryNSContext(optionsBuilder.Options);
         }
