@@ -36,13 +36,13 @@ namespace GarlaVia.Logging
 
         public static void Info(string message, [CallerMemberName] string methodName = "", [CallerFilePath] string filePath = "")
         {
-            Write(NS_Utility.INFOHandler_BuildINFOMessage(ClassName(filePath), methodName, message ?? string.Empty, messageToLog: true));
+            Write(startOfLog => NS_Utility.INFOHandler_BuildINFOMessage(ClassName(filePath), methodName, message ?? string.Empty, messageToLog: true, startOfLog: startOfLog));
         }
 
         public static void Error(string message, Exception ex = null, [CallerMemberName] string methodName = "", [CallerFilePath] string filePath = "")
         {
             string text = ex == null ? message ?? string.Empty : message + " " + ex.Message;
-            Write(NS_Utility.ERRORHandler_BuildErrorMessage(ClassName(filePath), methodName, ex?.StackTrace ?? string.Empty, text, messageToLog: true));
+            Write(startOfLog => NS_Utility.ERRORHandler_BuildErrorMessage(ClassName(filePath), methodName, ex?.StackTrace ?? string.Empty, text, messageToLog: true));
         }
 
         public static string GetLogContent(DateTime date, string database)
@@ -54,13 +54,16 @@ namespace GarlaVia.Logging
             }
         }
 
-        private static void Write(string line)
+        /// <summary>
+        /// Appends the line that buildLine makes; it is told whether the line starts the file.
+        /// </summary>
+        private static void Write(Func<bool, string> buildLine)
         {
             string path = LogFilePath(DateTime.Now, _threadDatabase.Value);
             lock (_lock)
             {
                 Directory.CreateDirectory(_folder);
-                File.AppendAllText(path, line + Environment.NewLine);
+                File.AppendAllText(path, buildLine(!File.Exists(path)) + Environment.NewLine);
             }
         }
 
