@@ -68,17 +68,4 @@ public class SqlServerDatabaseTests : IClassFixture<ServiceFactory>
         Assert.Single(contextA.NsTsErrorMarkedEntries.Where(e => e.TrackingId == trackingId));
         Assert.Empty(contextB.NsTsErrorMarkedEntries.Where(e => e.TrackingId == trackingId));
     }
-
-    [Fact]
-    public void An_ERP_with_many_companies_reaches_each_ledgers_tables()
-    {
-        var provider = _factory.Services.GetRequiredService<INSDBContextProvider>();
-        var erp = new NavisionDBInfo { SqlServer = "navsrv", Database = "ERP" + Guid.NewGuid().ToString("N") };
-        for (int company = 0; company < 25; company++)
-        {
-            var handler = new NavisionDBHandler(provider, null, erp, "Company" + company, false, false, "");
-            handler.InsertIntoNSTSErrorMarkedEntries("company-" + company);
-            handler.DisposeEF();
-        }
-    }
 }

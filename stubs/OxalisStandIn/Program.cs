@@ -7,7 +7,6 @@
 // for, and the deployment id written to databasechangelog.
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -113,10 +112,10 @@ namespace OxalisStandIn
             using var transaction = connection.BeginTransaction();
             object senderAccount = Scalar(connection, transaction, "SELECT id FROM Account WHERE username = @username", ("@username", account.Username));
             object receiverAccount = Scalar(connection, transaction, "SELECT account_id FROM Account_Receiver WHERE receiver = @receiver LIMIT 1", ("@receiver", receiver?.Value));
-            long outId = Insert(connection, transaction, message, senderAccount, "OUT", "SENDING", null, content);
+            long outId = Insert(connection, transaction, message, senderAccount, "OUT", "SENDING", content);
             if (receiverAccount != null)
             {
-                Insert(connection, transaction, message, receiverAccount, "IN", "RECEIVED", null, content);
+                Insert(connection, transaction, message, receiverAccount, "IN", "RECEIVED", content);
                 Execute(connection, transaction, "UPDATE Message SET status = 'SENT' WHERE id = @id", ("@id", outId));
             }
             else
@@ -128,16 +127,15 @@ namespace OxalisStandIn
             return uuid;
         }
 
-        private static long Insert(MySqlConnection connection, MySqlTransaction transaction, Dictionary<string, object> message, object accountId, string direction, string status, string stacktrace, string content)
+        private static long Insert(MySqlConnection connection, MySqlTransaction transaction, Dictionary<string, object> message, object accountId, string direction, string status, string content)
         {
             using var command = new MySqlCommand(
                 "INSERT INTO Message (account_id, message_uuid, direction, status, sender, receiver, channel, document_type_id, peppol_process_id, received, created_date, stacktrace) " +
-                "VALUES (@account, @uuid, @direction, @status, @sender, @receiver, 'AS4', @documentType, @process, NOW(6), NOW(6), @stacktrace)", connection, transaction);
+                "VALUES (@account, @uuid, @direction, @status, @sender, @receiver, 'AS4', @documentType, @process, NOW(6), NOW(6), NULL)", connection, transaction);
             foreach (var parameter in message) command.Parameters.AddWithValue(parameter.Key, parameter.Value);
             command.Parameters.AddWithValue("@account", accountId);
             command.Parameters.AddWithValue("@direction", direction);
             command.Parameters.AddWithValue("@status", status);
-            command.Parameters.AddWithValue("@stacktrace", stacktrace);
             command.ExecuteNonQuery();
             long id = command.LastInsertedId;
             Execute(connection, transaction, "INSERT INTO Message_Content (message_id, data) VALUES (@id, @data)", ("@id", id), ("@data", Encoding.UTF8.GetBytes(content)));
