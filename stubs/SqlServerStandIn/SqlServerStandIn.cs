@@ -2,8 +2,8 @@
 // SQLite provider, with one database file per Data Source and Initial Catalog of the connection
 // string, in the folder that SQLSERVER_STANDIN_DIR names (default: SqlServerStandIn under the
 // working folder). The tables a context's model needs are created when its database is first
-// used, and a key violation reaches the caller as SQL Server's would, as a SqlException with
-// Number 2627 (primary key) or 2601 (unique index). Built instead of
+// used, and a primary-key or unique violation reaches the caller as SQL Server's would, as a
+// SqlException with Number 2627. Built instead of
 // Microsoft.EntityFrameworkCore.SqlServer when the build property SqlServerStandIn is true.
 using System.Collections.Concurrent;
 using System.Data.Common;
@@ -119,19 +119,14 @@ namespace Microsoft.EntityFrameworkCore
         }
 
         /// <summary>
-        /// Turns SQLite's key violations into the SqlException numbers SQL Server gives them.
+        /// Turns SQLite's key violations into the SqlException that SQL Server gives for them.
         /// </summary>
         public void CommandFailed(DbCommand command, CommandErrorEventData eventData)
         {
-            if (eventData.Exception is SqliteException sqlite)
+            // SQLITE_CONSTRAINT_PRIMARYKEY and SQLITE_CONSTRAINT_UNIQUE.
+            if (eventData.Exception is SqliteException sqlite && (sqlite.SqliteExtendedErrorCode == 1555 || sqlite.SqliteExtendedErrorCode == 2067))
             {
-                switch (sqlite.SqliteExtendedErrorCode)
-                {
-                    case 1555:
-                        throw new SqlException(sqlite.Message, 2627, sqlite);
-                    case 2067:
-                        throw new SqlException(sqlite.Message, 2601, sqlite);
-                }
+                throw new SqlException(sqlite.Message, 2627, sqlite);
             }
         }
 
