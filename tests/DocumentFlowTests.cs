@@ -102,10 +102,9 @@ public class DocumentFlowTests
         using var client = service.CreateClient();
         string uuid = Guid.NewGuid().ToString();
 
-        var response = await client.PostAsync("api/Outbox/send?waitResponse=false",
-            new StringContent(Transaction("sender", uuid), System.Text.Encoding.UTF8, "application/xml"));
+        var answer = await client.PostXml("api/Outbox/send?waitResponse=false", Transaction("sender", uuid));
 
-        Assert.Equal("Running Send Async", XDocument.Parse(await response.Content.ReadAsStringAsync()).Root.Element("Message").Value);
+        Assert.Equal("Running Send Async", answer.Element("Message").Value);
         await Eventually(() => { using var erp = Erp(service); return erp.NsTsExchanges.Any(e => e.TrackingId == uuid); });
         Assert.Equal("SENT", OxalisFixture.Status(uuid, "OUT"));
     }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Xml.Linq;
 using MySqlConnector;
 
@@ -116,11 +115,7 @@ public class OxalisFixture : IDisposable
     public static string MySqlInfoXml(string root = "MySQLDBInfo") =>
         $"<{root}><MySQLServer>127.0.0.1</MySQLServer><MySQLDatabase>{Schema}</MySQLDatabase><MySQLUsername>{MySqlUser}</MySQLUsername><MySQLPassword>{MySqlPassword}</MySQLPassword></{root}>";
 
-    public async Task<XElement> Post(string url, string xml)
-    {
-        var response = await Client.PostAsync(url, new StringContent(xml, Encoding.UTF8, "application/xml"));
-        return XDocument.Parse(await response.Content.ReadAsStringAsync()).Root;
-    }
+    public Task<XElement> Post(string url, string xml) => Client.PostXml(url, xml);
 
     public void Dispose()
     {

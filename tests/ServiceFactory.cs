@@ -1,3 +1,5 @@
+using System.Text;
+using System.Xml.Linq;
 using GarlaVia;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -27,5 +29,17 @@ public class ServiceFactory : WebApplicationFactory<Program>
     {
         base.Dispose(disposing);
         if (Directory.Exists(LogFolder)) Directory.Delete(LogFolder, true);
+    }
+}
+
+public static class XmlPosting
+{
+    /// <summary>
+    /// Posts an XML body as the ERP does and returns the root of the XML answer.
+    /// </summary>
+    public static async Task<XElement> PostXml(this HttpClient client, string url, string xml)
+    {
+        var response = await client.PostAsync(url, new StringContent(xml, Encoding.UTF8, "application/xml"));
+        return XDocument.Parse(await response.Content.ReadAsStringAsync()).Root;
     }
 }

@@ -23,9 +23,7 @@ public class SqlServerDatabaseTests : IClassFixture<ServiceFactory>
     private async Task<XElement> GetDocument(LoggingDBInfo info, string uuid, string receiver)
     {
         string body = $"<LoggingDBInfo><SqlServer>{info.SqlServer}</SqlServer><Database>{info.Database}</Database></LoggingDBInfo>";
-        var response = await _client.PostAsync($"api/Inbox/getDocument?messageUUID={uuid}&Receiver={receiver}&navDB=LoggingTest",
-            new StringContent(body, System.Text.Encoding.UTF8, "application/xml"));
-        return XDocument.Parse(await response.Content.ReadAsStringAsync()).Root;
+        return await _client.PostXml($"api/Inbox/getDocument?messageUUID={uuid}&Receiver={receiver}&navDB=LoggingTest", body);
     }
 
     [Fact]

@@ -129,13 +129,10 @@ namespace OxalisStandIn
 
         private static long Insert(MySqlConnection connection, MySqlTransaction transaction, Dictionary<string, object> message, object accountId, string direction, string status, string content)
         {
-            using var command = new MySqlCommand(
+            using var command = Command(connection, transaction,
                 "INSERT INTO Message (account_id, message_uuid, direction, status, sender, receiver, channel, document_type_id, peppol_process_id, received, created_date, stacktrace) " +
-                "VALUES (@account, @uuid, @direction, @status, @sender, @receiver, 'AS4', @documentType, @process, NOW(6), NOW(6), NULL)", connection, transaction);
-            foreach (var parameter in message) command.Parameters.AddWithValue(parameter.Key, parameter.Value);
-            command.Parameters.AddWithValue("@account", accountId);
-            command.Parameters.AddWithValue("@direction", direction);
-            command.Parameters.AddWithValue("@status", status);
+                "VALUES (@account, @uuid, @direction, @status, @sender, @receiver, 'AS4', @documentType, @process, NOW(6), NOW(6), NULL)",
+                message.Select(p => (p.Key, p.Value)).Append(("@account", accountId)).Append(("@direction", direction)).Append(("@status", status)));
             command.ExecuteNonQuery();
             long id = command.LastInsertedId;
             Execute(connection, transaction, "INSERT INTO Message_Content (message_id, data) VALUES (@id, @data)", ("@id", id), ("@data", Encoding.UTF8.GetBytes(content)));
@@ -206,17 +203,22 @@ namespace OxalisStandIn
             return connection;
         }
 
+        private static MySqlCommand Command(MySqlConnection connection, MySqlTransaction transaction, string sql, IEnumerable<(string Name, object Value)> parameters)
+        {
+            var command = new MySqlCommand(sql, connection, transaction);
+            foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
+            return command;
+        }
+
         private static int Execute(MySqlConnection connection, MySqlTransaction transaction, string sql, params (string Name, object Value)[] parameters)
         {
-            using var command = new MySqlCommand(sql, connection, transaction);
-            foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
+            using var command = Command(connection, transaction, sql, parameters);
             return command.ExecuteNonQuery();
         }
 
         private static object Scalar(MySqlConnection connection, MySqlTransaction transaction, string sql, params (string Name, object Value)[] parameters)
         {
-            using var command = new MySqlCommand(sql, connection, transaction);
-            foreach (var (name, value) in parameters) command.Parameters.AddWithValue(name, value);
+            using var command = Command(connection, transaction, sql, parameters);
             return command.ExecuteScalar();
         }
     }
