@@ -86,6 +86,17 @@ public class OxalisDatabaseTests
     }
 
     [Fact]
+    public async Task NHR_lookup_goes_only_to_a_configured_registry()
+    {
+        string request = $"<NHRLookupRequest><BaseURL>{_oxalis.StandInUrl.Replace("127.0.0.1", "localhost")}</BaseURL><KeyType>GLN</KeyType><Key>5790000000002</Key>" +
+            "<IsApplicationResponse>false</IsApplicationResponse><NavProfiles><string>Procurement-BilSim-1.0</string></NavProfiles></NHRLookupRequest>";
+
+        var answer = await _oxalis.Post("api/Utility/NHR?navDB=Oxalis", request);
+
+        Assert.Equal("ERROR", answer.Element("Status").Value);
+    }
+
+    [Fact]
     public async Task The_start_migrates_each_Oxalis_schema_again_and_leaves_other_schemas_alone()
     {
         string today = DateTime.Today.ToString("yyyy-MM-dd");

@@ -34,7 +34,7 @@ public class OxalisFixture : IDisposable
         Execute("", $"DROP DATABASE IF EXISTS {Schema}; DROP DATABASE IF EXISTS {EmptySchema}; " +
             $"CREATE DATABASE {EmptySchema}; CREATE TABLE {EmptySchema}.Message (id INT PRIMARY KEY);");
         StartStandIn();
-        Service = new ServiceFactory();
+        Service = new ServiceFactory { Settings = [("NHRBaseURLs:0", StandInUrl)] };
         Client = Service.CreateClient();
     }
 
@@ -53,10 +53,13 @@ public class OxalisFixture : IDisposable
 
     public void StartStandIn()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        StandInUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-        listener.Stop();
+        if (StandInUrl == null)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            StandInUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+            listener.Stop();
+        }
         string folder = Path.Combine(RepositoryRoot(), "stubs", "OxalisStandIn");
         string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
         var start = new ProcessStartInfo("dotnet", $"bin/{configuration}/net10.0/OxalisStandIn.dll --urls {StandInUrl}") { WorkingDirectory = folder };

@@ -58,9 +58,14 @@ namespace GarlaVia.Controllers
 			{
 				Func<Task<IAPIResponse>> function = async () =>
 				{
-					DocumentStatusResponse response = await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
-					loggingDB.DisposeEF();
-					return response;
+					try
+					{
+						return await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
+					}
+					finally
+					{
+						loggingDB.DisposeEF();
+					}
 				};
 
 				IAPIResponse result = await ActionEnrollment.RunAsync(function, inputTransaction.DatabaseInfo.NavisionDBInfo.Database);
@@ -74,17 +79,28 @@ namespace GarlaVia.Controllers
 					{
                         Func<Task<IAPIResponse>> function = async () =>
                         {
-                            DocumentStatusResponse response = await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
-							loggingDB.DisposeEF();
-                            return response;
+                            try
+                            {
+                                return await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
+                            }
+                            finally
+                            {
+                                loggingDB.DisposeEF();
+                            }
                         };
                         await ActionEnrollment.RunAsync(function, inputTransaction.DatabaseInfo.NavisionDBInfo.Database);
                     });
 				}
 				else
 				{
-					DocumentStatusResponse response = await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
-					loggingDB.DisposeEF();
+					try
+					{
+						DocumentStatusResponse response = await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
+					}
+					finally
+					{
+						loggingDB.DisposeEF();
+					}
 				}
 				return Ok(new APIResponse
 				{

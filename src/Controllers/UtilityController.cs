@@ -61,6 +61,15 @@ namespace GarlaVia.Controllers
         [Route("NHR")]
         public IActionResult NHRLookup([FromBody] NHRLookupRequest request,string navDB)
         {
+            // Lookups go only to the NHR registries named in the settings "NHRBaseURLs".
+            if (!_configuration.GetSection("NHRBaseURLs").Get<string[]>().Contains(request.BaseURL))
+            {
+                APIErrorResponse response = new(400, "BaseURL is not a configured NHR registry.")
+                {
+                    Status = "ERROR"
+                };
+                return Ok(response);
+            }
             Func<IAPIResponse> function = () =>
             {
                 // Create handler with NHR API base URL  

@@ -16,7 +16,7 @@ namespace GarlaVia.Helpers
         {
             try
             {
-                var smtpClient = new SmtpClient(configuration["EmailSettings:SmtpServer"])
+                using var smtpClient = new SmtpClient(configuration["EmailSettings:SmtpServer"])
                 {
                     Port = int.Parse(configuration["EmailSettings:SmtpPort"]),
                     UseDefaultCredentials = bool.Parse(configuration["EmailSettings:UseDefaultCredentials"]),
@@ -27,7 +27,7 @@ namespace GarlaVia.Helpers
                     EnableSsl = bool.Parse(configuration["EmailSettings:EnableSsl"])
                 };
 
-                var mailMessage = new MailMessage
+                using var mailMessage = new MailMessage
                 {
                     From = new MailAddress(configuration["EmailSettings:SenderMail"]),
                     Subject = subject,
@@ -35,8 +35,8 @@ namespace GarlaVia.Helpers
                     IsBodyHtml = false
                 };
 
-                // Recipients come from one configuration string; MailAddressCollection.Add accepts
-                // several addresses separated by commas.
+                // Recipients come from the caller's one configuration string; MailAddressCollection.Add
+                // accepts several addresses separated by commas, and a missing string throws below.
                 mailMessage.To.Add(emailRecipicent);
 
                 // The attachment is added only when both a stream and a name are given, and it is

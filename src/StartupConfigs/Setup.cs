@@ -35,7 +35,7 @@ namespace GarlaVia.StartupConfigs
                     if (SchemaHasRequiredTables(databaseServer, databaseUser, databasePassword, schema, port))
                     {
                         // Create the connection string for the current schema
-                        var connectionString = $"Server={databaseServer};Database={schema};User={databaseUser};Password={databasePassword};Port={port};SslMode=None;";
+                        var connectionString = $"Server={databaseServer};Database={schema};User={databaseUser};Password={databasePassword};Port={port};";
                         var options = new DbContextOptionsBuilder<OxalisDBContext>()
                             .UseMySql(connectionString, ServerVersion.AutoDetect(connectionString), mySqlOptions =>
                             {
@@ -82,6 +82,10 @@ namespace GarlaVia.StartupConfigs
                             // stack trace are lost in the response text.
                             throw new Exception($"Migration failed for schema '{schema}': {ex.Message}");
                         }
+                        finally
+                        {
+                            context.Dispose();
+                        }
                     }
                 }
                 catch (Exception ex)
@@ -99,7 +103,7 @@ namespace GarlaVia.StartupConfigs
         private static List<string> GetSchemas(string server, string user, string password, string port)
         {
             var schemas = new List<string>();
-            var connectionString = $"Server={server};User={user};Password={password};SslMode=Disabled;Database=information_schema;Port={port};";
+            var connectionString = $"Server={server};User={user};Password={password};Database=information_schema;Port={port};";
             using (var connection = new MySqlConnection(connectionString))
             {
                 connection.Open();
