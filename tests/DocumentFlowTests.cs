@@ -49,8 +49,8 @@ public class DocumentFlowTests
             new XElement("Receiver", new XElement("EAN", receiverEAN), new XElement("KeyType", "GLN"), new XElement("CountryCode", "DK")),
             new XElement("Utility", XElement.Parse("<Messages>" + messages + "</Messages>"), new XElement("GetDocumentsFromList", fromList))).ToString();
 
-    private static string Message(string uuid, string status) =>
-        $"<MessageInfo><UUID>{uuid}</UUID><Status>{status}</Status><DocNumber>INV-1</DocNumber><TableID>112</TableID></MessageInfo>";
+    private static string Message(string uuid, string status, string docNumber = "INV-1") =>
+        $"<MessageInfo><UUID>{uuid}</UUID><Status>{status}</Status><DocNumber>{docNumber}</DocNumber><TableID>112</TableID></MessageInfo>";
 
     private EdeliveryNSContext Erp(ServiceFactory service = null)
     {
@@ -149,6 +149,20 @@ public class DocumentFlowTests
 
         var none = await _oxalis.Post("api/Outbox/getUpdates", Transaction("sender"));
         Assert.Equal("No documents selected", none.Element("Message").Value);
+    }
+
+    [Fact]
+    public async Task GetUpdates_goes_on_after_an_exchange_row_that_the_ERP_refuses()
+    {
+        string unknown = Guid.NewGuid().ToString();
+        string sent = await Send();
+
+        var answer = await _oxalis.Post("api/Outbox/getUpdates",
+            Transaction("sender", messages: Message(unknown, "UNSENT", "INV-" + new string('1', 30)) + Message(sent, "AWAITING RESPONSE")));
+
+        Assert.Equal("OK", answer.Element("Status").Value);
+        using var erp = Erp();
+        Assert.Equal(2, erp.NsTsExchanges.Count(e => e.TrackingId == sent));
     }
 
     [Fact]

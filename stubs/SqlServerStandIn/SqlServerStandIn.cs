@@ -3,7 +3,8 @@
 // string, in the folder that SQLSERVER_STANDIN_DIR names (default: SqlServerStandIn under the
 // working folder). The tables a context's model needs are created when its database is first
 // used, and a primary-key or unique violation reaches the caller as SQL Server's would, as a
-// SqlException with Number 2627. Built instead of
+// SqlException with Number 2627; a string longer than its column is refused before anything is
+// written, as SqlException 2628 ("String or binary data would be truncated"). Built instead of
 // Microsoft.EntityFrameworkCore.SqlServer when the build property SqlServerStandIn is true.
 using System.Collections.Concurrent;
 using System.Data.Common;
@@ -55,7 +56,7 @@ namespace Microsoft.EntityFrameworkCore
         }
     }
 
-    internal sealed class SqlServerStandIn : IDbConnectionInterceptor, IDbCommandInterceptor
+    internal sealed class SqlServerStandIn : IDbConnectionInterceptor, IDbCommandInterceptor, ISaveChangesInterceptor
     {
         public static readonly SqlServerStandIn Instance = new SqlServerStandIn();
 
@@ -134,6 +135,31 @@ namespace Microsoft.EntityFrameworkCore
         {
             CommandFailed(command, eventData);
             return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Refuses a string longer than its column's maximum length, as SQL Server does; SQLite
+        /// itself keeps any length.
+        /// </summary>
+        public InterceptionResult<int> SavingChanges(DbContextEventData eventData, InterceptionResult<int> result)
+        {
+            foreach (var entry in eventData.Context.ChangeTracker.Entries().Where(e => e.State == EntityState.Added || e.State == EntityState.Modified))
+            {
+                foreach (var property in entry.Properties)
+                {
+                    if (property.CurrentValue is string value && property.Metadata.GetMaxLength() < value.Length)
+                    {
+                        string message = $"String or binary data would be truncated in table '{entry.Metadata.GetTableName()}', column '{property.Metadata.GetColumnName()}'.";
+                        throw new DbUpdateException(message, new SqlException(message, 2628, null), new[] { entry });
+                    }
+                }
+            }
+            return result;
+        }
+
+        public ValueTask<InterceptionResult<int>> SavingChangesAsync(DbContextEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = default)
+        {
+            return new ValueTask<InterceptionResult<int>>(SavingChanges(eventData, result));
         }
     }
 }

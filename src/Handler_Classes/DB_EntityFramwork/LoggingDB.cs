@@ -166,7 +166,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
                 // 2627 and 2601 are SQL Server duplicate-key errors, meaning the row already
                 // exists, so only its error message is updated. Outbound is inferred from a
                 // non-empty reftrackingId, the same rule the lookups use.
-                if (sqlEx.Number == 2627 || sqlEx.Number == 2601 || sqlEx.Number == 208)
+                if (sqlEx.Number == 2627 || sqlEx.Number == 2601)
                 {
                     // Message have already been received in the logging db
                     _context.ChangeTracker.Entries().ToList().ForEach(e => e.State = EntityState.Detached); // Clear the tracked entities

@@ -275,8 +275,8 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
 
             var temp = new NsTsExchange
             {
-                Date = System.DateTime.Now.Date,
-                Time = new DateTime(1753, 1, 1).Add(System.DateTime.Now.TimeOfDay),
+                Date = SBDDate,
+                Time = new DateTime(1753, 1, 1).Add(SBDTime.TimeOfDay),
                 Status = 1,
                 UserId = userId.ToUpper(),
                 TrackingId = trackingId,
@@ -331,7 +331,9 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             catch (Exception ex)
             {
                 // This method reports failure through the returned text, including the wrapped
-                // truncation message. An empty string means the row was saved.
+                // truncation message. An empty string means the row was saved. The failed row is
+                // detached, so that later saves on this handler do not try it again.
+                _context.Entry(temp).State = EntityState.Detached;
                 return "Error. TSHandler.Handler.SQLHandler_InsertExchange: Exception=" + ex.Message;
             }
 
@@ -352,9 +354,8 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             }
             catch (DbUpdateException ex) when (ex.InnerException is Microsoft.Data.SqlClient.SqlException sqlEx)
             {
-                // The insert is skipped on these codes and any other SQL error is rethrown.
-                // Nothing distinguishes a duplicate from a missing table to the caller.
-                if (sqlEx.Number == 2627 || sqlEx.Number == 2601 || sqlEx.Number == 208) // Primary key violation, duplicate key or invalid object
+                // The insert is skipped on a duplicate and any other SQL error is rethrown.
+                if (sqlEx.Number == 2627 || sqlEx.Number == 2601) // Primary key violation or duplicate key
                 {
                     // Detach all tracked entities
                     _context.ChangeTracker.Entries().ToList().ForEach(e => e.State = EntityState.Detached);
@@ -388,7 +389,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             {
                 // On a duplicate, the existing row for the TrackingId is set back to
                 // ErrorMarkedEntry = 1.
-                if (sqlEx.Number == 2627 || sqlEx.Number == 2601 || sqlEx.Number == 208) // Primary key violation, duplicate key or invalid object
+                if (sqlEx.Number == 2627 || sqlEx.Number == 2601) // Primary key violation or duplicate key
                 {
                     // Detach all tracked entities
                     _context.ChangeTracker.Entries().ToList().ForEach(e => e.State = EntityState.Detached);
