@@ -1,9 +1,11 @@
+using System.Text;
 using System.Xml.Linq;
 using GarlaVia;
 using GarlaVia.Handler_Classes;
 using GarlaVia.Handler_Classes.DB_EntityFramwork;
 using GarlaVia.Models.LoggingDBContext;
 using GarlaVia.Models.NS_ExchangeContext;
+using GarlaVia.Object_Classes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -58,6 +60,10 @@ public class DocumentFlowTests
         return service.Services.GetRequiredService<INSDBContextProvider>().CreateDbContext(
             service.Services.GetRequiredService<IConfiguration>(), new MicrosoftDatabaseHandler("navsrv", _erpDatabase, false).ConnectionString, Ledger);
     }
+
+    private static MySQLDBInfo MySqlInfo => new() { MySQLServer = "127.0.0.1", MySQLDatabase = OxalisFixture.Schema, MySQLUsername = OxalisFixture.MySqlUser, MySQLPassword = OxalisFixture.MySqlPassword };
+
+    private IConfiguration Configuration => _oxalis.Service.Services.GetRequiredService<IConfiguration>();
 
     private LoggingDBContext Logging()
     {
@@ -163,6 +169,34 @@ public class DocumentFlowTests
         Assert.Equal("OK", answer.Element("Status").Value);
         using var erp = Erp();
         Assert.Equal(2, erp.NsTsExchanges.Count(e => e.TrackingId == sent));
+    }
+
+    [Theory]
+    [InlineData("<nk:Message xmlns:nk=\"http://rep.oio.dk/oes.dk/nemkonto.ebms/xml/schemas/2006/05/01/\"><nk:MessageHeader messageType=\"Payment\" version=\"3.0\" /></nk:Message>", "NKS::3.0")]
+    [InlineData("<Message xmlns=\"http://rep.oio.dk/oes.dk/nemkonto.ebms/xml/schemas/2006/05/01/\"><MessageHeader version=\"2.0\" /></Message>", "NKS::2.0")]
+    public async Task Send_takes_the_scope_version_from_a_nemkonto_MessageHeader(string payload, string version)
+    {
+        var answer = await _oxalis.Post("api/Outbox/send?waitResponse=true", Transaction("sender", payload: payload));
+
+        var sbd = new MySQLHandler(MySqlInfo, Configuration).GetSpecificSBDasXmlDocumentFromMysql(answer.Element("MessageUUID").Value, "OUT");
+        Assert.EndsWith("##" + version, sbd.SBDH.BusinessScope.Scope.First(s => s.Type == "DOCUMENTID").InstanceIdentifier);
+    }
+
+    [Fact]
+    public async Task An_outgoing_document_and_its_stacktrace_are_read_from_its_outgoing_copy()
+    {
+        string failed = await Send(receiverEAN: "5790000009999");
+        var login = new OxalisInfo { OxalisUsername = "sender", OxalisPassword = "sender-password", OxalisURL = _oxalis.StandInUrl };
+
+        var outboxCopy = new Outbox(login, new MySQLHandler(MySqlInfo, Configuration)).getOutboxElement(failed, true);
+        var logEntry = new OxalisErrorCorrection(login, MySqlInfo, Configuration).GetDocument("ERROR", new listMessageResponseMessages
+        {
+            messageUuid = failed, direction = "OUT", status = "ERROR", sender = "iso6523-actorid-upis::0088:" + SenderEAN, receiver = "iso6523-actorid-upis::0088:5790000009999"
+        });
+
+        Assert.Equal("0088:5790000009999", outboxCopy.SBDH.Receiver.Identifier.IdentifierValue);
+        Assert.Contains("receives for 0088:5790000009999", Encoding.UTF8.GetString(logEntry.Stacktrace));
+        Assert.Contains("0088:5790000009999", Encoding.UTF8.GetString(logEntry.XmlSBDH));
     }
 
     [Fact]

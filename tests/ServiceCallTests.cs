@@ -65,4 +65,15 @@ public class ServiceCallTests
         Assert.Equal("OK", (await first).Status);
         Assert.Equal("OK", (await otherCompany).Status);
     }
+
+    [Fact]
+    public async Task A_singleton_whose_holder_stops_without_removing_it_is_released_by_the_sweep()
+    {
+        string key = $"Held[{Guid.NewGuid()}]";
+        Assert.True(MethodProcessingTracker.AddMethodIfNotProcessing(key, int.MaxValue));
+
+        for (int i = 0; i < 180 && MethodProcessingTracker.IsMethodBeingProcessed(key); i++) await Task.Delay(1000);
+
+        Assert.False(MethodProcessingTracker.IsMethodBeingProcessed(key));
+    }
 }

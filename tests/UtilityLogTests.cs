@@ -1,4 +1,6 @@
+using System.Xml;
 using System.Xml.Linq;
+using GarlaVia.Handler_Classes;
 
 namespace Backend.Tests;
 
@@ -36,5 +38,19 @@ public class UtilityLogTests : IClassFixture<ServiceFactory>
     {
         string body = await _client.GetStringAsync($"api/Utility/getLog?date={date}&navDB=LedgerA");
         Assert.Equal("ERROR", XDocument.Parse(body).Root.Element("Status").Value);
+    }
+
+    [Fact]
+    public void The_HTTP_forms_of_the_error_and_info_messages_are_well_formed_XML_escaped_once()
+    {
+        string message = string.Concat(Enumerable.Repeat("<cbc:ID>1</cbc:ID> ", 40));
+        var error = new XmlDocument();
+        error.LoadXml(NS_Utility.ERRORHandler_BuildErrorMessage("Outbox", "Send", "TraceIt", message));
+        Assert.Contains("<cbc:ID>1</cbc:ID>", error.SelectSingleNode("/TSRoot/Message").InnerText);
+
+        var info = new XmlDocument();
+        info.LoadXml(NS_Utility.INFOHandler_BuildINFOMessage("Outbox", "Send", "a & b"));
+        Assert.Equal("OK", info.SelectSingleNode("/TSRoot/Status").InnerText);
+        Assert.EndsWith("Message=a & b", info.SelectSingleNode("/TSRoot/Message").InnerText);
     }
 }

@@ -228,6 +228,11 @@ namespace GarlaVia.Handler_Classes
 
                 Logger.Info(errMsg);
             }
+            finally
+            {
+                NSDatabase.DisposeEF();
+                LoggingDB.DisposeEF();
+            }
             return response;
         }
 
@@ -339,31 +344,39 @@ namespace GarlaVia.Handler_Classes
                 // therefore be higher than the number of UUIDs actually returned.
                 response.Count = inboxMessages.Count;
 
-                foreach (string messageUUID in inboxMessages)
+                try
                 {
-                    // A message counts as error-marked only when the correction list has an entry
-                    // for its UUID with a non-empty error message.
-                    var declarationCorrection = MsgUuidCorrections.FirstOrDefault(obj => obj.messageUuid == messageUUID);
-                    string errorMsg = declarationCorrection != null ? declarationCorrection.errorMsg : string.Empty;
-                    bool errorMarkedEntry = errorMsg != null && errorMsg != "";
-                    StandardBusinessDocument sbd = Inbox.GetSpecificSBDasObject(messageUUID, true);
-                    // Because a failed save throws, CREATED is set only after a successful save.
-                    // The exception also stops the loop and skips the remaining messages.
-                    if (SavePayloadToNS(transaction.DatabaseInfo.CompanyName,LoggingDB, sbd, errorMarkedEntry, errorMsg, NSdb, useSSL))
+                    foreach (string messageUUID in inboxMessages)
                     {
-                        Inbox.UpdateStatus(messageUUID, "CREATED");
-                        if (response.DocumentUUIDs != null)
+                        // A message counts as error-marked only when the correction list has an entry
+                        // for its UUID with a non-empty error message.
+                        var declarationCorrection = MsgUuidCorrections.FirstOrDefault(obj => obj.messageUuid == messageUUID);
+                        string errorMsg = declarationCorrection != null ? declarationCorrection.errorMsg : string.Empty;
+                        bool errorMarkedEntry = errorMsg != null && errorMsg != "";
+                        StandardBusinessDocument sbd = Inbox.GetSpecificSBDasObject(messageUUID, true);
+                        // Because a failed save throws, CREATED is set only after a successful save.
+                        // The exception also stops the loop and skips the remaining messages.
+                        if (SavePayloadToNS(transaction.DatabaseInfo.CompanyName,LoggingDB, sbd, errorMarkedEntry, errorMsg, NSdb, useSSL))
                         {
-                            response.DocumentUUIDs.Add(messageUUID);
-                        }
-                        else
-                        {
-                            response.DocumentUUIDs = new List<string>
+                            Inbox.UpdateStatus(messageUUID, "CREATED");
+                            if (response.DocumentUUIDs != null)
                             {
-                                messageUUID
-                            };
+                                response.DocumentUUIDs.Add(messageUUID);
+                            }
+                            else
+                            {
+                                response.DocumentUUIDs = new List<string>
+                                {
+                                    messageUUID
+                                };
+                            }
                         }
                     }
+                }
+                finally
+                {
+                    NSdb.DisposeEF();
+                    LoggingDB.DisposeEF();
                 }
             }
 
@@ -498,7 +511,8 @@ namespace GarlaVia.Handler_Classes
                     }
                     catch (Exception ex)
                     {
-                        Response.Status = "ERROR";
+                        transaction.Status = "ERROR";
+                        errorMsg = ex.Message;
                     }
 
                     //Insert into loggingDB

@@ -93,22 +93,24 @@ namespace GarlaVia.Handler_Classes
                 
                 try
                 {
-                    // When the cast fails, the same response is tried as an ErrorResponse. The
-                    // exception raised from the pretty-printed error is caught by the inner catch,
-                    // so the caller only ever sees the generic "Cannot return" message.
+                    // When the cast fails, the same response is tried as an ErrorResponse, and its
+                    // pretty-printed error is thrown; anything else gives the generic "Cannot
+                    // return" message.
                     result = (MessageModelResponse)HandleResponse(value);
                 }
                 catch (Exception e)
                 {
+                    string prettyError;
                     try
                     {
                         ErrorResponse error = (ErrorResponse)HandleResponse(value);
-                        throw new Exception(NS_Utility.PrettyErrorResponse(error));
+                        prettyError = NS_Utility.PrettyErrorResponse(error);
                     }
                     catch
                     {
                         throw new Exception("Cannot return MessageResponse: " + e.Message);
                     }
+                    throw new Exception(prettyError);
                 }
 
                 return result;
@@ -245,15 +247,17 @@ namespace GarlaVia.Handler_Classes
             }
             catch (Exception e)
             {
+                string prettyError;
                 try
                 {
                     ErrorResponse error = (ErrorResponse)this.HandleResponse(doc);
-                    throw new Exception(NS_Utility.PrettyErrorResponse(error));
+                    prettyError = NS_Utility.PrettyErrorResponse(error);
                 }
                 catch
                 {
                     throw new Exception("Could not get inbox. Error: " + e.Message);
                 }
+                throw new Exception(prettyError);
             }
 
         }

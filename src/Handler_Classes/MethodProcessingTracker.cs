@@ -188,6 +188,7 @@ namespace GarlaVia.Handler_Classes
                                 // Dequeue removes the head entry, which is the only entry since
                                 // each queue holds at most one id.
                                 methodQueue.Value.Dequeue(); // Remove the inactive thread from the queue
+                                _processingMethods.TryRemove(methodQueue.Key, out _); // and release the method it held
                                 Logger.Error($"Thread {thread.Key} has been inactive for too long and has been removed from the queue.");
                             }
                         }

@@ -312,11 +312,11 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
         // 80-character line length.
         string vMessage = MakeXmlText(message);
 
-        // The length check uses the escaped text, but the cut takes the raw message. The result is
-        // 1024 unescaped characters, and it throws if the raw message is shorter than 1024.
+        // The length check uses the escaped text; the cut takes at most 1024 raw characters and
+        // escapes them, so no entity is split.
         if (vMessage.Length > 1024 && !messageToLog)
         {
-            vMessage = message.Substring(0, 1024);
+            vMessage = MakeXmlText(message.Substring(0, Math.Min(message.Length, 1024)));
         }
 
         // Pretty print XML and format the TraceIt for logs
@@ -357,11 +357,10 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
 
         string vMessage = MakeXmlText(message);
 
-        // Same cut as in the error builder: the length is measured on escaped text and the
-        // substring is taken from the raw text.
+        // Same cut as in the error builder.
         if (vMessage.Length > 1024 && !messageToLog)
         {
-            vMessage = message.Substring(0, 1024);
+            vMessage = MakeXmlText(message.Substring(0, Math.Min(message.Length, 1024)));
         }
 
         // Pretty print XML and format the TraceIt for logs
@@ -391,9 +390,8 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
             }
         }
 
-        // The HTTP form escapes vMessage a second time, so & appears as &amp;amp;. Status is ERROR
-        // even though this builds an info message.
-        return $"<TSRoot><Status>ERROR</Status><Message>{MakeXmlText(classname)}.{MakeXmlText(methodname)}. TraceIt={MakeXmlText(prettyTraceIt)}. Message={MakeXmlText(vMessage)}</Message><Time>{timesec}</Time></TSRoot>";
+        // HTTP Version (well-formed XML); vMessage is already escaped.
+        return $"<TSRoot><Status>OK</Status><Message>{MakeXmlText(classname)}.{MakeXmlText(methodname)}. TraceIt={MakeXmlText(prettyTraceIt)}. Message={vMessage}</Message><Time>{timesec}</Time></TSRoot>";
     }
 
 // Helper function to pretty-print XML within the log message

@@ -81,11 +81,11 @@ namespace GarlaVia.Handler_Classes
             try
             {
                 
-                // The database path reads with the "IN" direction argument and does not touch the
-                // access point at all.
+                // The database path reads the outgoing copy and does not touch the access point at
+                // all.
                 if (bypassAPI)
                 {
-                    return _mysqlDB.GetSpecificSBDasXmlDocumentFromMysql(uuid, "IN");
+                    return _mysqlDB.GetSpecificSBDasXmlDocumentFromMysql(uuid, "OUT");
                 }
                 
                 // The raw document body is parsed as XML before being mapped, so a non-XML reply

@@ -31,8 +31,7 @@ namespace GarlaVia.Handler_Classes
             BoxType box,
             string status, int page)
         {
-            // Only the inbox path is queried, whatever box is passed.
-            string urlpath = "/inbox?status=" + status + "&page=" + page;
+            string urlpath = "/" + box.GetDisplayName().ToLower() + "?status=" + status + "&page=" + page;
             string result = base.Get(urlpath);
 
             return DeserializeResponse(result);

@@ -138,8 +138,9 @@ namespace GarlaVia.Handler_Classes
         }
 
         /// <summary>
-        /// Builds one log entry from the message metadata, the SBD fetched through the Inbox, and
-        /// the stacktrace held in MySQL. Direction is 1 for "OUT" in any letter case, otherwise 0.
+        /// Builds one log entry from the message metadata, the SBD (fetched through the Inbox, or
+        /// for an outbound message its outgoing copy in MySQL), and the stacktrace held in MySQL
+        /// for the message's direction. Direction is 1 for "OUT" in any letter case, otherwise 0.
         /// </summary>
         public OxalisErrorLogEntry GetDocument(string status, GarlaVia.Object_Classes.listMessageResponseMessages message)
         {
@@ -150,9 +151,9 @@ namespace GarlaVia.Handler_Classes
             try
             {
                 var direction = message.direction.Equals("OUT", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-                GarlaVia.Object_Classes.StandardBusinessDocument sbd = inbox.GetSpecificSBDasObject(message.messageUuid, true); // We want both the SBDH and the payload.
+                GarlaVia.Object_Classes.StandardBusinessDocument sbd = direction == 1 ? _mySQLDB.GetSpecificSBDasXmlDocumentFromMysql(message.messageUuid, "OUT") : inbox.GetSpecificSBDasObject(message.messageUuid, true); // We want both the SBDH and the payload.
 
-                if (sbd.Equals(null))
+                if (sbd == null)
                 {
                     throw new Exception("Could not get SBD for message: " + message.messageUuid);
                 }
@@ -203,7 +204,7 @@ namespace GarlaVia.Handler_Classes
                     Sender = message.sender != null && message.sender.Split(new string[] { "::" }, StringSplitOptions.None).Length > 1 ? message.sender.Split(new string[] { "::" }, StringSplitOptions.None)[1] : "Unknown Sender",
                     Direction = direction,
                     MessageID = message.messageUuid ?? "Unknown MessageID",
-                    Stacktrace = _mySQLDB != null && !string.IsNullOrEmpty(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, "IN")) ? Encoding.UTF8.GetBytes(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, "IN")) : Encoding.UTF8.GetBytes("No Stacktrace"),
+                    Stacktrace = _mySQLDB != null && !string.IsNullOrEmpty(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, direction == 1 ? "OUT" : "IN")) ? Encoding.UTF8.GetBytes(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, direction == 1 ? "OUT" : "IN")) : Encoding.UTF8.GetBytes("No Stacktrace"),
                     XmlSBDH = !string.IsNullOrEmpty(SBDH) ? Encoding.UTF8.GetBytes(SBDH) : Encoding.UTF8.GetBytes("No Document"),
                     XmlPayload = !string.IsNullOrEmpty(payload) ? Encoding.UTF8.GetBytes(payload) : Encoding.UTF8.GetBytes("No Document"),
                     DocumentStatus = message.status ?? "Unknown Status",

@@ -297,10 +297,8 @@ namespace GarlaVia.Handler_Classes
                 // Parse the XML string
                 XDocument xmlDoc = XDocument.Parse(xmlString);
 
-                // The namespace is resolved through the prefix declared on the root; if the root
-                // does not declare it, the lookup finds nothing and null is returned.
-                var prefix = xmlDoc.Root.GetPrefixOfNamespace(XNamespace.Get(namespaceUrl));
-                XNamespace nx = xmlDoc.Root.GetNamespaceOfPrefix(prefix);
+                // The element is found by its namespace, whatever prefix or default declares it.
+                XNamespace nx = XNamespace.Get(namespaceUrl);
 
                 // Find the element with the specified name
                 XElement element = xmlDoc.Descendants(nx + elementName).FirstOrDefault();
@@ -308,18 +306,13 @@ namespace GarlaVia.Handler_Classes
                 // Check if the element is found
                 if (element != null)
                 {
-                    // The element's first and last attributes are overwritten with fixed values,
-                    // so with both present the result is always "NKS::2.0", whatever the payload
-                    // held.
-                    XAttribute attribute = element.LastAttribute;
-                    var nothing = element.FirstAttribute;
+                    // A nemkonto message has no customization ID, so it is "NKS", followed by the
+                    // requested attribute's value, e.g. "NKS::2.0".
+                    XAttribute attribute = element.Attribute(attributeName);
 
-                    if(attribute != null && nothing != null)
+                    if(attribute != null)
                     {
-                        attribute.Value = "NKS";
-                        nothing.Value = "2.0";
-
-                        return attribute.Value + "::" + nothing.Value;
+                        return "NKS::" + attribute.Value;
                     }else
                     {
                         return null;
@@ -409,7 +402,7 @@ namespace GarlaVia.Handler_Classes
             catch (Exception ex)
             {
                 // The rethrown message includes the full input XML and the stack trace.
-                throw new Exception("Error in LoadDocument: " + ex.Message + " " + ex.StackTrace + doc.OuterXml);
+                throw new Exception("Error in LoadDocument: " + ex.Message + " " + ex.StackTrace + doc?.OuterXml);
             }
         }
 
