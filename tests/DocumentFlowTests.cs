@@ -61,8 +61,6 @@ public class DocumentFlowTests
             service.Services.GetRequiredService<IConfiguration>(), new MicrosoftDatabaseHandler("navsrv", _erpDatabase, false).ConnectionString, Ledger);
     }
 
-    private static MySQLDBInfo MySqlInfo => new() { MySQLServer = "127.0.0.1", MySQLDatabase = OxalisFixture.Schema, MySQLUsername = OxalisFixture.MySqlUser, MySQLPassword = OxalisFixture.MySqlPassword };
-
     private IConfiguration Configuration => _oxalis.Service.Services.GetRequiredService<IConfiguration>();
 
     private LoggingDBContext Logging()
@@ -178,7 +176,7 @@ public class DocumentFlowTests
     {
         var answer = await _oxalis.Post("api/Outbox/send?waitResponse=true", Transaction("sender", payload: payload));
 
-        var sbd = new MySQLHandler(MySqlInfo, Configuration).GetSpecificSBDasXmlDocumentFromMysql(answer.Element("MessageUUID").Value, "OUT");
+        var sbd = new MySQLHandler(OxalisFixture.MySqlInfo, Configuration).GetSpecificSBDasXmlDocumentFromMysql(answer.Element("MessageUUID").Value, "OUT");
         Assert.EndsWith("##" + version, sbd.SBDH.BusinessScope.Scope.First(s => s.Type == "DOCUMENTID").InstanceIdentifier);
     }
 
@@ -188,8 +186,8 @@ public class DocumentFlowTests
         string failed = await Send(receiverEAN: "5790000009999");
         var login = new OxalisInfo { OxalisUsername = "sender", OxalisPassword = "sender-password", OxalisURL = _oxalis.StandInUrl };
 
-        var outboxCopy = new Outbox(login, new MySQLHandler(MySqlInfo, Configuration)).getOutboxElement(failed, true);
-        var logEntry = new OxalisErrorCorrection(login, MySqlInfo, Configuration).GetDocument("ERROR", new listMessageResponseMessages
+        var outboxCopy = new Outbox(login, new MySQLHandler(OxalisFixture.MySqlInfo, Configuration)).getOutboxElement(failed, true);
+        var logEntry = new OxalisErrorCorrection(login, OxalisFixture.MySqlInfo, Configuration).GetDocument("ERROR", new listMessageResponseMessages
         {
             messageUuid = failed, direction = "OUT", status = "ERROR", sender = "iso6523-actorid-upis::0088:" + SenderEAN, receiver = "iso6523-actorid-upis::0088:5790000009999"
         });

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Xml.Linq;
+using GarlaVia;
 using MySqlConnector;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -114,6 +115,8 @@ public class OxalisFixture : IDisposable
 
     public static string Status(string uuid, string direction) =>
         (string)Execute(Schema, "SELECT status FROM Message WHERE message_uuid = @uuid AND direction = @direction", ("@uuid", uuid), ("@direction", direction));
+
+    public static MySQLDBInfo MySqlInfo => new() { MySQLServer = "127.0.0.1", MySQLDatabase = Schema, MySQLUsername = MySqlUser, MySQLPassword = MySqlPassword };
 
     public static string MySqlInfoXml(string root = "MySQLDBInfo") =>
         $"<{root}><MySQLServer>127.0.0.1</MySQLServer><MySQLDatabase>{Schema}</MySQLDatabase><MySQLUsername>{MySqlUser}</MySQLUsername><MySQLPassword>{MySqlPassword}</MySQLPassword></{root}>";

@@ -38,7 +38,7 @@ public class ServiceCallTests
     [Fact]
     public void GetOxalisStatistics_counts_the_accounts_inbound_errors_and_SendTest_answers()
     {
-        var info = new MySQLDBInfo { MySQLServer = "127.0.0.1", MySQLDatabase = OxalisFixture.Schema, MySQLUsername = OxalisFixture.MySqlUser, MySQLPassword = OxalisFixture.MySqlPassword };
+        var info = OxalisFixture.MySqlInfo;
         OxalisFixture.InsertMessage("IN", "ERROR");
         object expected = OxalisFixture.Execute(OxalisFixture.Schema,
             "SELECT COUNT(*) FROM Message m JOIN Account a ON a.id = m.account_id WHERE a.username = 'direct' AND m.direction = 'IN' AND m.status = 'ERROR'");

@@ -151,6 +151,7 @@ namespace GarlaVia.Handler_Classes
             try
             {
                 var direction = message.direction.Equals("OUT", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+                var directionName = direction == 1 ? "OUT" : "IN";
                 GarlaVia.Object_Classes.StandardBusinessDocument sbd = direction == 1 ? _mySQLDB.GetSpecificSBDasXmlDocumentFromMysql(message.messageUuid, "OUT") : inbox.GetSpecificSBDasObject(message.messageUuid, true); // We want both the SBDH and the payload.
 
                 if (sbd == null)
@@ -204,7 +205,7 @@ namespace GarlaVia.Handler_Classes
                     Sender = message.sender != null && message.sender.Split(new string[] { "::" }, StringSplitOptions.None).Length > 1 ? message.sender.Split(new string[] { "::" }, StringSplitOptions.None)[1] : "Unknown Sender",
                     Direction = direction,
                     MessageID = message.messageUuid ?? "Unknown MessageID",
-                    Stacktrace = _mySQLDB != null && !string.IsNullOrEmpty(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, direction == 1 ? "OUT" : "IN")) ? Encoding.UTF8.GetBytes(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, direction == 1 ? "OUT" : "IN")) : Encoding.UTF8.GetBytes("No Stacktrace"),
+                    Stacktrace = _mySQLDB != null && !string.IsNullOrEmpty(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, directionName)) ? Encoding.UTF8.GetBytes(_mySQLDB.GetStacktraceByMessageUUID(message.messageUuid, directionName)) : Encoding.UTF8.GetBytes("No Stacktrace"),
                     XmlSBDH = !string.IsNullOrEmpty(SBDH) ? Encoding.UTF8.GetBytes(SBDH) : Encoding.UTF8.GetBytes("No Document"),
                     XmlPayload = !string.IsNullOrEmpty(payload) ? Encoding.UTF8.GetBytes(payload) : Encoding.UTF8.GetBytes("No Document"),
                     DocumentStatus = message.status ?? "Unknown Status",
