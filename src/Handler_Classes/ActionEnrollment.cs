@@ -17,11 +17,11 @@ namespace GarlaVia.Handler_Classes
         /// Milliseconds handed to the tracker for the singleton variants, separate from the
         /// per-call timeout in seconds; 120000 ms is two minutes.
         /// </summary>
-        private static int custometimeout = 120000;
+        private static int customTimeout = 120000;
         public static int CustomTimeout
         {
-            get { return custometimeout; }
-            set { custometimeout = value; }
+            get { return customTimeout; }
+            set { customTimeout = value; }
         }
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace GarlaVia.Handler_Classes
                 // The key joins method name, ledger and database, e.g. "Sync[L1][Collected]", so
                 // the same action on a different ledger or database can run in parallel.
                 string methodKey = $"{func.Method.Name}[{ledger}][{databaseName}]";
-                if (!MethodProcessingTracker.IsMethodBeingProcessed(methodKey) && MethodProcessingTracker.AddMethodIfNotProcessing(methodKey, Thread.CurrentThread.ManagedThreadId, custometimeout)) //if the method is not already being processed, adds it to the tracker
+                if (!MethodProcessingTracker.IsMethodBeingProcessed(methodKey) && MethodProcessingTracker.AddMethodIfNotProcessing(methodKey, Thread.CurrentThread.ManagedThreadId, customTimeout)) //if the method is not already being processed, adds it to the tracker
                 {
                     var cts = new CancellationTokenSource();
                     cts.CancelAfter(functionTimeout);
@@ -113,14 +113,14 @@ namespace GarlaVia.Handler_Classes
         /// Synchronous form of the singleton run; the caller's thread blocks until the function
         /// finishes or the timeout passes.
         /// </summary>
-        public static IAPIResponse runAsSingleton(Func<IAPIResponse> func, Type Returntype, string databasename = "Collected", string ledger = "", int timout = 120)
+        public static IAPIResponse runAsSingleton(Func<IAPIResponse> func, Type returnType, string databaseName = "Collected", string ledger = "", int timeout = 120)
         {
-            var functionTimeout = TimeSpan.FromSeconds(timout); // Timeout for the task
+            var functionTimeout = TimeSpan.FromSeconds(timeout); // Timeout for the task
             try
             {
-                Logger.SetThreadDatabase(databasename);
-                string methodKey = $"{func.Method.Name}[{ledger}][{databasename}]";
-                if (!MethodProcessingTracker.IsMethodBeingProcessed(methodKey) && MethodProcessingTracker.AddMethodIfNotProcessing(methodKey, Thread.CurrentThread.ManagedThreadId, custometimeout)) //if the method is not already being processed, adds it to the tracker
+                Logger.SetThreadDatabase(databaseName);
+                string methodKey = $"{func.Method.Name}[{ledger}][{databaseName}]";
+                if (!MethodProcessingTracker.IsMethodBeingProcessed(methodKey) && MethodProcessingTracker.AddMethodIfNotProcessing(methodKey, Thread.CurrentThread.ManagedThreadId, customTimeout)) //if the method is not already being processed, adds it to the tracker
                 {
                     var cts = new CancellationTokenSource();
                     cts.CancelAfter(functionTimeout);
@@ -156,9 +156,9 @@ namespace GarlaVia.Handler_Classes
                 else
                 {
                     Logger.Info("Method " + methodKey + " is already being processed, please try again later.");
-                    Type type = Returntype;
+                    Type type = returnType;
                     Logger.Info(type.FullName);
-                    IAPIResponse response = Activator.CreateInstance(Returntype) as IAPIResponse;
+                    IAPIResponse response = Activator.CreateInstance(returnType) as IAPIResponse;
                     if (response != null)
                     {
                         response.Status = "HALTED";
@@ -167,7 +167,7 @@ namespace GarlaVia.Handler_Classes
                     }
                     else
                     {
-                        throw new InvalidOperationException("Failed to create an instance of " + Returntype.FullName + ".");
+                        throw new InvalidOperationException("Failed to create an instance of " + returnType.FullName + ".");
                     }
 
                 }

@@ -11,8 +11,8 @@ namespace GarlaVia.Handler_Classes
     {
         private MySQLHandler _mysqlDB;
 
-        public Inbox(string baseUrl, string basicAuthUsername, string bathAuthPassword)
-            : base(basicAuthUsername, bathAuthPassword, baseUrl)
+        public Inbox(string baseUrl, string basicAuthUsername, string basicAuthPassword)
+            : base(basicAuthUsername, basicAuthPassword, baseUrl)
         {
             
         }
@@ -21,8 +21,8 @@ namespace GarlaVia.Handler_Classes
         /// Only constructors that receive or build a MySQLHandler set _mysqlDB; instances made
         /// without one throw when bypassAPI is used.
         /// </summary>
-        public Inbox(MySQLHandler mysqlDB, string baseUrl, string basicAuthUsername, string bathAuthPassword)
-            : base(basicAuthUsername, bathAuthPassword, baseUrl)
+        public Inbox(MySQLHandler mysqlDB, string baseUrl, string basicAuthUsername, string basicAuthPassword)
+            : base(basicAuthUsername, basicAuthPassword, baseUrl)
         {
             _mysqlDB = mysqlDB;
         }

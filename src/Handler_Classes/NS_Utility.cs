@@ -186,15 +186,15 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
     }
     public static string GetNamespaceFromRootName(string rootName, string prefix, string defaultNamespace)
     {
-        string B = string.Empty;
-        string Pref = string.Empty;
+        string componentNamespace = string.Empty;
+        string componentsName = string.Empty;
         switch (prefix)
         {
             case "cac":
-                Pref = "CommonAggregateComponents";
+                componentsName = "CommonAggregateComponents";
                 break;
             case "cbc":
-                Pref = "CommonBasicComponents";
+                componentsName = "CommonBasicComponents";
                 break;
 
         }
@@ -202,9 +202,9 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
         // returns "".
         if (!prefix.Equals(""))
         {
-            B = defaultNamespace.Replace(rootName, Pref);
+            componentNamespace = defaultNamespace.Replace(rootName, componentsName);
         }
-        return B;
+        return componentNamespace;
     }
     public static string XMLHandler_GetInfo(XmlDocument theDocument, string type, string xPath)
     {
@@ -232,9 +232,9 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
                     // Only the first child node is used, which may be a text node.
                     if (thisChildNode != null && thisChildNode.HasChildNodes)
                     {
-                        XmlNodeList x = thisChildNode.ChildNodes;
+                        XmlNodeList childNodes = thisChildNode.ChildNodes;
 
-                        foreach (XmlNode node in x)
+                        foreach (XmlNode node in childNodes)
                         {
                             thisInfoValue = node.InnerText;
                             break;
@@ -272,13 +272,13 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
     public static string BuildXPath(string xpath)
     {
         string thisXml = "/";
-        string[] x = xpath.Split('/');
+        string[] segments = xpath.Split('/');
         // A path containing "/" is anchored from the document root, one name() step per segment. A
         // single name matches at any depth. name() compares the prefixed name, so the prefix must
         // match as written.
-        if (x.GetUpperBound(0) > 0)
+        if (segments.GetUpperBound(0) > 0)
         {
-            foreach (string element in x)
+            foreach (string element in segments)
             {
                 thisXml += "/*[name()='" + element + "']";
             }
@@ -516,9 +516,9 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
 
                     if (thisChildNode != null && thisChildNode.HasChildNodes)
                     {
-                        XmlNodeList x = thisChildNode.ChildNodes;
+                        XmlNodeList childNodes = thisChildNode.ChildNodes;
 
-                        foreach (XmlNode node in x)
+                        foreach (XmlNode node in childNodes)
                         {
                             theNode = node;
                             break;
@@ -709,11 +709,11 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
         // Math.Round uses banker's rounding. When the result falls below the value, one unit in
         // the last place is added, which makes this a ceiling. For example, 2.341 at 2 decimals
         // gives 2.34, then 2.35. Float addition can leave small representation error.
-        double halves = Math.Round(value, decimalpoint);
+        double roundedValue = Math.Round(value, decimalpoint);
         // Round half to up
-        if (halves < value)
-            halves += Math.Pow(10, (-decimalpoint));
-        return halves;
+        if (roundedValue < value)
+            roundedValue += Math.Pow(10, (-decimalpoint));
+        return roundedValue;
     }
 
 

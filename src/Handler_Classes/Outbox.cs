@@ -12,7 +12,7 @@ namespace GarlaVia.Handler_Classes
     {
         private MySQLHandler _mysqlDB;
 
-        public Outbox(string basicAuthUsername, string bathAuthPassword, string baseUrl) : base(basicAuthUsername, bathAuthPassword, baseUrl)
+        public Outbox(string basicAuthUsername, string basicAuthPassword, string baseUrl) : base(basicAuthUsername, basicAuthPassword, baseUrl)
         {
         }
 
@@ -20,7 +20,7 @@ namespace GarlaVia.Handler_Classes
         /// Use this or the other database-taking constructor when getOutboxElement may be called
         /// with bypassAPI true, since _mysqlDB stays null otherwise.
         /// </summary>
-        public Outbox(string basicAuthUsername, string bathAuthPassword, string baseUrl, MySQLHandler mySqlHandler) : base(basicAuthUsername, bathAuthPassword, baseUrl)
+        public Outbox(string basicAuthUsername, string basicAuthPassword, string baseUrl, MySQLHandler mySqlHandler) : base(basicAuthUsername, basicAuthPassword, baseUrl)
         {
             this._mysqlDB = mySqlHandler;
         }

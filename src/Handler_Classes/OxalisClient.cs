@@ -23,7 +23,7 @@ namespace GarlaVia.Handler_Classes
         public int pageSize;
         public int pages;
 
-        public OxalisClient(string basicAuthUsername, string bathAuthPassword, string baseUrl) : base(basicAuthUsername, bathAuthPassword, baseUrl)
+        public OxalisClient(string basicAuthUsername, string basicAuthPassword, string baseUrl) : base(basicAuthUsername, basicAuthPassword, baseUrl)
         {
 
         }

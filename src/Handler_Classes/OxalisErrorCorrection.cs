@@ -83,13 +83,13 @@ namespace GarlaVia.Handler_Classes
         public static string removeAllDigit(string str)
         {
             char[] ch = str.ToCharArray();
-            string Str2 = "";
+            string withoutDigits = "";
             for (int i = 0; i < ch.Length; i++)
             {
                 if (!Char.IsDigit(ch[i]))
-                    Str2 = Str2 + ch[i];
+                    withoutDigits = withoutDigits + ch[i];
             }
-            return Str2;
+            return withoutDigits;
         }
 
 

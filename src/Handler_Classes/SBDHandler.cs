@@ -269,9 +269,9 @@ namespace GarlaVia.Handler_Classes
             try
             {
                 XDocument xmlDoc = XDocument.Parse(xmlString);
-                XNamespace nasplace = (XNamespace)cbcNameSpace;
+                XNamespace elementNamespace = (XNamespace)cbcNameSpace;
 
-                var element = xmlDoc.Descendants(nasplace + elementName).FirstOrDefault();
+                var element = xmlDoc.Descendants(elementNamespace + elementName).FirstOrDefault();
 
                 if (element != null)
                 {

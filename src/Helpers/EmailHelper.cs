@@ -12,7 +12,7 @@ namespace GarlaVia.Helpers
         /// Any failure, including a bad port or flag in configuration, is logged and swallowed, so
         /// callers cannot tell whether the mail went out.
         /// </summary>
-        public static void SendEmail(IConfiguration configuration, string subject, string body, MemoryStream attachmentStream = null,string attachmentName = null, string emailRecipicent = null)
+        public static void SendEmail(IConfiguration configuration, string subject, string body, MemoryStream attachmentStream = null,string attachmentName = null, string emailRecipient = null)
         {
             try
             {
@@ -37,7 +37,7 @@ namespace GarlaVia.Helpers
 
                 // Recipients come from the caller's one configuration string; MailAddressCollection.Add
                 // accepts several addresses separated by commas, and a missing string throws below.
-                mailMessage.To.Add(emailRecipicent);
+                mailMessage.To.Add(emailRecipient);
 
                 // The attachment is added only when both a stream and a name are given, and it is
                 // always labelled as an xlsx workbook whatever the stream holds.

@@ -157,11 +157,11 @@ namespace GarlaVia.Reporting
                     {
                         // A new context is built per schema by appending the schema name to the
                         // shared server connection string.
-                        var context = new DbContextOptionsBuilder<OxalisDBContext>()
+                        var options = new DbContextOptionsBuilder<OxalisDBContext>()
                              .UseMySql(connectionString + $"Database={db};", ServerVersion.AutoDetect(connectionString))
                             .Options;
 
-                        using (var dbContext = new OxalisDBContext(context))
+                        using (var dbContext = new OxalisDBContext(options))
                         {
                             // Both bounds are inclusive, so when endDate is midnight, messages
                             // later on that final day are left out.

@@ -152,7 +152,7 @@ namespace GarlaVia.Reporting
                 // EmailHelper.
                 var recipients = _configuration.GetValue<string>("ReportTypes:TestOxalisConnection:EmailRecipients");
                 EmailHelper.SendEmail(_configuration, "Oxalis Sending Error",
-                    "Oxalis afsender test mislykkedes med følgende fejl: \\" + message, attachmentStream: null, attachmentName: null, emailRecipicent: recipients);
+                    "Oxalis afsender test mislykkedes med følgende fejl: \\" + message, attachmentStream: null, attachmentName: null, emailRecipient: recipients);
             }
             catch (Exception ex)
             {

@@ -77,10 +77,10 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             string document = "";
             try
             {
-                var selectedDocuuemnt = _context.TblDocuments.FirstOrDefault(d => d.TrackingId == trackingId && d.OriginalTo == ReceiverEan);
-                if (selectedDocuuemnt != null)
+                var selectedDocument = _context.TblDocuments.FirstOrDefault(d => d.TrackingId == trackingId && d.OriginalTo == ReceiverEan);
+                if (selectedDocument != null)
                 {
-                    return selectedDocuuemnt.XmlDocument;
+                    return selectedDocument.XmlDocument;
                 }
                 else
                 {

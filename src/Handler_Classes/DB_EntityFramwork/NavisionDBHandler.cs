@@ -273,7 +273,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
 
             string sendingResponse = SDresponse.Replace("'", "");
 
-            var temp = new NsTsExchange
+            var nSTSExchange = new NsTsExchange
             {
                 Date = SBDDate,
                 Time = new DateTime(1753, 1, 1).Add(SBDTime.TimeOfDay),
@@ -299,7 +299,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             };
             try
             {
-                _context.NsTsExchanges.Add(temp);
+                _context.NsTsExchanges.Add(nSTSExchange);
                 try
                 {
                     _context.SaveChanges();
@@ -309,22 +309,22 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
                 {
                     // Log the entity values to debug the truncation issue
                     Logger.Error("DbUpdateException: String or binary data would be truncated. Field values:");
-                    Logger.Error($"TrackingId: {temp.TrackingId} (Length: {temp.TrackingId?.Length})");
-                    Logger.Error($"SenderPartyIdentifier: {temp.SenderPartyIdentifier} (Length: {temp.SenderPartyIdentifier?.Length})");
-                    Logger.Error($"ReceiverPartyIdentifier: {temp.ReceiverPartyIdentifier} (Length: {temp.ReceiverPartyIdentifier?.Length})");
-                    Logger.Error($"Namespace: {temp.Namespace} (Length: {temp.Namespace?.Length})");
-                    Logger.Error($"Root: {temp.Root} (Length: {temp.Root?.Length})");
-                    Logger.Error($"TsStatus: {temp.TsStatus} (Length: {temp.TsStatus?.Length})");
-                    Logger.Error($"TsTableId: {temp.TsTableId}");
-                    Logger.Error($"TsDocumentId: {temp.TsDocumentId} (Length: {temp.TsDocumentId?.Length})");
-                    Logger.Error($"SenderPartyIdentifierType: {temp.SenderPartyIdentifierType} (Length: {temp.SenderPartyIdentifierType?.Length})");
-                    Logger.Error($"ReceiverPartyIdentifierType: {temp.ReceiverPartyIdentifierType} (Length: {temp.ReceiverPartyIdentifierType?.Length})");
-                    Logger.Error($"CustomizationId: {temp.CustomizationId} (Length: {temp.CustomizationId?.Length})");
-                    Logger.Error($"ErrorMessage: {temp.ErrorMessage} (Length: {temp.ErrorMessage?.Length})");
-                    Logger.Error($"UserId: {temp.UserId} (Length: {temp.UserId?.Length})");
-                    Logger.Error($"SenderCertificate: {temp.SenderCertificate} (Length: {temp.SenderCertificate?.Length})");
-                    Logger.Error($"NavisionError: {temp.NavisionError} (Length: {temp.NavisionError?.Length})");
-                    Logger.Error($"StatusChangedBy: {temp.StatusChangedBy} (Length: {temp.StatusChangedBy?.Length})");
+                    Logger.Error($"TrackingId: {nSTSExchange.TrackingId} (Length: {nSTSExchange.TrackingId?.Length})");
+                    Logger.Error($"SenderPartyIdentifier: {nSTSExchange.SenderPartyIdentifier} (Length: {nSTSExchange.SenderPartyIdentifier?.Length})");
+                    Logger.Error($"ReceiverPartyIdentifier: {nSTSExchange.ReceiverPartyIdentifier} (Length: {nSTSExchange.ReceiverPartyIdentifier?.Length})");
+                    Logger.Error($"Namespace: {nSTSExchange.Namespace} (Length: {nSTSExchange.Namespace?.Length})");
+                    Logger.Error($"Root: {nSTSExchange.Root} (Length: {nSTSExchange.Root?.Length})");
+                    Logger.Error($"TsStatus: {nSTSExchange.TsStatus} (Length: {nSTSExchange.TsStatus?.Length})");
+                    Logger.Error($"TsTableId: {nSTSExchange.TsTableId}");
+                    Logger.Error($"TsDocumentId: {nSTSExchange.TsDocumentId} (Length: {nSTSExchange.TsDocumentId?.Length})");
+                    Logger.Error($"SenderPartyIdentifierType: {nSTSExchange.SenderPartyIdentifierType} (Length: {nSTSExchange.SenderPartyIdentifierType?.Length})");
+                    Logger.Error($"ReceiverPartyIdentifierType: {nSTSExchange.ReceiverPartyIdentifierType} (Length: {nSTSExchange.ReceiverPartyIdentifierType?.Length})");
+                    Logger.Error($"CustomizationId: {nSTSExchange.CustomizationId} (Length: {nSTSExchange.CustomizationId?.Length})");
+                    Logger.Error($"ErrorMessage: {nSTSExchange.ErrorMessage} (Length: {nSTSExchange.ErrorMessage?.Length})");
+                    Logger.Error($"UserId: {nSTSExchange.UserId} (Length: {nSTSExchange.UserId?.Length})");
+                    Logger.Error($"SenderCertificate: {nSTSExchange.SenderCertificate} (Length: {nSTSExchange.SenderCertificate?.Length})");
+                    Logger.Error($"NavisionError: {nSTSExchange.NavisionError} (Length: {nSTSExchange.NavisionError?.Length})");
+                    Logger.Error($"StatusChangedBy: {nSTSExchange.StatusChangedBy} (Length: {nSTSExchange.StatusChangedBy?.Length})");
                     throw new Exception("SaveChanges failed: String or binary data would be truncated. See logs for field details.", ex);
                 }
             }
@@ -333,7 +333,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
                 // This method reports failure through the returned text, including the wrapped
                 // truncation message. An empty string means the row was saved. The failed row is
                 // detached, so that later saves on this handler do not try it again.
-                _context.Entry(temp).State = EntityState.Detached;
+                _context.Entry(nSTSExchange).State = EntityState.Detached;
                 return "Error. TSHandler.Handler.SQLHandler_InsertExchange: Exception=" + ex.Message;
             }
 
@@ -543,7 +543,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             try
             {
                 var trimmedMessageID = entry.MessageID;
-                var messsageIDErrorMessage = string.Empty;
+                var messageIDErrorMessage = string.Empty;
 
                 // A MessageID over 36 characters becomes its first 34 plus "..", which is exactly
                 // 36. For example, 40 characters become 34 + 2. A note is put in front of the
@@ -551,13 +551,13 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
                 if (!string.IsNullOrEmpty(trimmedMessageID) && trimmedMessageID.Length > 36)
                 {
                     trimmedMessageID = trimmedMessageID.Substring(0, 34) + "..";
-                    messsageIDErrorMessage = "MessageID was too long and has been trimmed. Further handling of document will fail as is. Seek NS Support \n";
+                    messageIDErrorMessage = "MessageID was too long and has been trimmed. Further handling of document will fail as is. Seek NS Support \n";
                 }
 
                 // The stored stack trace is the note followed by the UTF-8 text of the incoming
                 // bytes. With neither present it is an empty byte array.
-                var ST = messsageIDErrorMessage + (entry.Stacktrace != null ? Encoding.UTF8.GetString(entry.Stacktrace)! : string.Empty);
-                var ST_bytes = Encoding.UTF8.GetBytes(ST);
+                var stacktrace = messageIDErrorMessage + (entry.Stacktrace != null ? Encoding.UTF8.GetString(entry.Stacktrace)! : string.Empty);
+                var stacktraceBytes = Encoding.UTF8.GetBytes(stacktrace);
                 if (status == "ERROR")
                 {
                     var row = new NsTsOxalisError
@@ -567,7 +567,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
                         Direction = entry.Direction,
                         MessageId = trimmedMessageID,
                         DocumentStatus = entry.DocumentStatus,
-                        Stacktrace = ST_bytes,
+                        Stacktrace = stacktraceBytes,
                         XmlSbdh = entry.XmlSBDH,
                         XmlPayload = entry.XmlPayload,
                         DocumentType = entry.DocumentType,
@@ -585,7 +585,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
                         Direction = entry.Direction,
                         MessageId = trimmedMessageID,
                         DocumentStatus = entry.DocumentStatus,
-                        Stacktrace = ST_bytes,
+                        Stacktrace = stacktraceBytes,
                         XmlSbdh = entry.XmlSBDH,
                         XmlPayload = entry.XmlPayload,
                         DocumentType = entry.DocumentType,
