@@ -95,7 +95,7 @@ namespace GarlaVia.Controllers
 				{
 					try
 					{
-						DocumentStatusResponse response = await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
+						await DocumentService.SendDocumentAsync(inputTransaction, _configuration, navisionDB, oxalisDB, loggingDB, outbox);
 					}
 					finally
 					{

@@ -156,8 +156,7 @@ namespace GarlaVia.Handler_Classes
                 else
                 {
                     Logger.Info("Method " + methodKey + " is already being processed, please try again later.");
-                    Type type = returnType;
-                    Logger.Info(type.FullName);
+                    Logger.Info(returnType.FullName);
                     IAPIResponse response = Activator.CreateInstance(returnType) as IAPIResponse;
                     if (response != null)
                     {
@@ -284,8 +283,7 @@ public static IAPIResponse Run(Func<IAPIResponse> func, string? database = null)
             try
             {
                 Logger.SetThreadDatabase(database);
-                var response = await func();
-                return response;
+                return await func();
             }
             catch (Exception ex)
             {

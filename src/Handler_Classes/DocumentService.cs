@@ -41,7 +41,6 @@ namespace GarlaVia.Handler_Classes
 
         public static APIResponse GetDocumentStatus(string messageID, MySQLDBInfo mysqlInfo, IConfiguration configuration)
         {
-            XmlDocument invokerXMLResponse = new XmlDocument();
             try
             {
                 //Create a new OxalisHandler
@@ -54,9 +53,7 @@ namespace GarlaVia.Handler_Classes
                 if (status == null || status == "")
                     status = "UNSENT";
                 //Construct xml response
-                APIResponse response = new DocumentStatusResponse(messageID, "OK", status);
-
-                return response;
+                return new DocumentStatusResponse(messageID, "OK", status);
             }
             catch (Exception ex)
             {
@@ -69,8 +66,7 @@ namespace GarlaVia.Handler_Classes
                 {
                     errMsg += exx.Message;
                 }
-                APIResponse response = new DocumentStatusResponse(messageID, "ERROR", errMsg);
-                return response;
+                return new DocumentStatusResponse(messageID, "ERROR", errMsg);
             }
         }
 
@@ -238,10 +234,6 @@ namespace GarlaVia.Handler_Classes
 
         public static bool SavePayloadToNS(string companyName, LoggingDB loggingDB, StandardBusinessDocument sbd, bool p_errorMarkedEntry, string errorMsg, NavisionDBHandler navisionDB, bool useSSL) //
         {
-            bool success = true;
-            bool logIsAlreadyUpdated = true;
-            string query = string.Empty;
-
             try
             {
                 string origInstanceID;
@@ -321,17 +313,12 @@ namespace GarlaVia.Handler_Classes
         {
             Logger.SetThreadDatabase(transaction.DatabaseInfo.NavisionDBInfo.Database);
             string responseStatus = "OK";
-            string NotUpdateMsg = "";
-            string exchtblClassName = string.Empty;
-            string exchtblMethodName = string.Empty;
-            StringBuilder exchangeTableStatusResponse = new StringBuilder("<ReceivedDocuments>");
             MySQLHandler OxalisDB = new MySQLHandler(transaction.DatabaseInfo.MySQLInfo, configuration);
 
 
             DocumentListResponse response = new DocumentListResponse();
             string ClassName = "EDeliveryInvokerLegacyNavisionInterface";
             string MethodName = "PGetDocumentsFromInbox";
-            DateTime Starttime = DateTime.Now;
 
             void SaveNewInboundToNS(MySQLHandler OxalisDB, DocumentListResponse response, string ClassName, string MethodName, List<OxalisErrorEntry> MsgUuidCorrections, List<string> inboxMessages, bool useSSL, bool multiSubnetFailover, string multiSubnetNavSqlServer)
             {
@@ -414,8 +401,6 @@ namespace GarlaVia.Handler_Classes
                 Logger.ClearThreadDatabase();
             }
 
-            exchangeTableStatusResponse.Append("</ReceivedDocuments>");
-
             response.Status = responseStatus;
             return response;
         }
@@ -476,20 +461,14 @@ namespace GarlaVia.Handler_Classes
         {
             // The synchronous work runs on a thread-pool thread. That is why the logger's thread
             // database is set inside the lambda rather than before it.
-            DocumentStatusResponse? Response = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 Logger.SetThreadDatabase(transaction.DatabaseInfo.NavisionDBInfo.Database);
                 DocumentStatusResponse Response = new DocumentStatusResponse();
                 XmlDocument XmlPayload = new XmlDocument();
 
                 string errorMsg = "";
-                string invokerLogContent = "";
-                string NSerrorMsg = "";
                 string mainErrorMessage = string.Empty;
-                string ClassName = "EDeliveryInvoker";
-                string MethodName = "PSendDocument";
-                DateTime Starttime = DateTime.Now;
-                TimeSpan timeSpan = TimeSpan.FromSeconds(0);
                 transaction.Status = "OK";
 
                 // A reference ID is generated when none is given, so the logging row has a key
@@ -667,16 +646,11 @@ namespace GarlaVia.Handler_Classes
                 Logger.Info("End");
                 return Response;
             });
-            return Response;
         }
 
         public static APIResponse FillNSTSOxalisStatusTables(Transaction transaction, Status status,IConfiguration configuration,INSDBContextProvider contextProvider)
         {
-            string QueryStr = "";
-            string MethodName = "pFillNSTSOxalisStatusTables";
-            string ClassName = "EDeliveryInvoker";
             Logger.SetThreadDatabase(transaction.DatabaseInfo.NavisionDBInfo.Database);
-            XmlDocument NSResponse = new XmlDocument();
 
             Logger.Info("Start");
             NavisionDBHandler navisionDB = new NavisionDBHandler(contextProvider,configuration,transaction.DatabaseInfo.NavisionDBInfo,transaction.DatabaseInfo.CompanyName,configuration.GetValue<bool>("useSSL"),configuration.GetValue<bool>("MultiSubnetFailover"),configuration.GetValue<string>("MultiSubnetNavSqlServer"));
@@ -692,16 +666,9 @@ namespace GarlaVia.Handler_Classes
                 List<string> alreadyInDBMsgUuidWithTypes = navisionDB.CheckForEntryinNSLogTable(status.ToString());
 
                 // Get the undocumented messages
-                var (newlyAdded, resultMsgUuids) = errorCorrection.getMsgUUIDs(transaction.OxalisLoginInfo.OxalisUsername, status.ToString(), alreadyInDBMsgUuidWithTypes);
-                
-                // insert into our log table all new failed docs
-                List<listMessageResponseMessages> newFailedDocumentListMessageResponses = newlyAdded;
-                //fill adds items where missing
-                QueryStr = QueryStr + "/" + "SQLHandler_InsertIntoNSTSOxalisErrorLog";
-
+                var (newFailedDocumentListMessageResponses, knownDeletedMsgUUIDList) = errorCorrection.getMsgUUIDs(transaction.OxalisLoginInfo.OxalisUsername, status.ToString(), alreadyInDBMsgUuidWithTypes);
 
                 // delete message from our log, which we already know are solved, by the messageUuids from our log  = already known deleted messages
-                List<string> knownDeletedMsgUUIDList = resultMsgUuids;
                 int count = knownDeletedMsgUUIDList.Count;
                 int counter = 0;
                 foreach (string deletedMessageUuid in knownDeletedMsgUUIDList)
@@ -736,7 +703,7 @@ namespace GarlaVia.Handler_Classes
                 Logger.Error("Something went wrong ", e);
                 response.Status = "ERROR";
                 response.Message = e.Message;
-                return response; ;
+                return response;
             }
             finally
             {
@@ -776,7 +743,6 @@ namespace GarlaVia.Handler_Classes
         public static string GetLog(string date, string NavDB = "Collected")
         {
             string Response = "";
-            APIResponse _response = new APIResponse();
             DateTime selectedDate;
             Logger.Info("getting log for " + date);
             try
@@ -787,31 +753,24 @@ namespace GarlaVia.Handler_Classes
                 }
 
                 Response = Logger.GetLogContent(selectedDate, NavDB);
-
-                _response.Status = "OK";
             }
             catch (Exception ex)
             {
                 Response = ex.Message;
                 Logger.Error("Error when trying to fetch log", ex);
-                _response.Status = "ERROR";
             }
 
-            _response.Message = Response;
-
-            // The plain log text or error message is returned. _response is filled but not
-            // returned.
+            // The plain log text or error message is returned.
             return Response;
 
         }
 
         public static async Task<DocumentListResponse> GetNewDocumentsFromInboxAsync(Transaction transaction, IConfiguration configuration, INSDBContextProvider contextProvider)
         {
-            DocumentListResponse? response = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 return GetNewDocumentsFromInbox(transaction, configuration, contextProvider);
             });
-            return response;
         }
     }
 }

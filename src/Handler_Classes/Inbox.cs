@@ -145,9 +145,6 @@ namespace GarlaVia.Handler_Classes
         {
             Logger.Info(messageUUID,"GetSpecificSBDasObject");
 
-            var sbdXmlref = new XmlDocument();
-            var sbdXml = new XmlDocument();
-            
             try
             {
 
@@ -157,10 +154,8 @@ namespace GarlaVia.Handler_Classes
                     return _mysqlDB.GetSpecificSBDasXmlDocumentFromMysql(messageUUID, "IN");
                 }
 
-                sbdXml = GetSpecificSBDasXmlDocument(messageUUID);
-                StandardBusinessDocument retVal = SBDHandler.LoadDocument(sbdXml);
-
-                return retVal;
+                XmlDocument sbdXml = GetSpecificSBDasXmlDocument(messageUUID);
+                return SBDHandler.LoadDocument(sbdXml);
 
 
             }
@@ -173,7 +168,6 @@ namespace GarlaVia.Handler_Classes
         public MessageLogResponse GetMessageLog( string messageUUID)
         {
             Logger.Info(messageUUID,"GetMessageLog");
-            XmlDocument sbdXmlref = new XmlDocument();
 
             try
             {
@@ -204,7 +198,6 @@ namespace GarlaVia.Handler_Classes
         public void UpdateStatus( string messageUUID, string status)
         {
             Logger.Info(messageUUID,"UpdateStatus");
-            XmlDocument sbdXmlref = new XmlDocument();
 
             try
             {

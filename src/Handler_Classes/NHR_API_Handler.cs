@@ -19,7 +19,6 @@ namespace GarlaVia.Handler_Classes
         public IAPIResponse LookupNHRAPI(NHRLookupRequest request)
         {
             StringBuilder postedTextResponse = new StringBuilder("");
-            XmlDocument oXMLNHRResponseDoc = new XmlDocument();
 
             try
             {
@@ -111,7 +110,7 @@ namespace GarlaVia.Handler_Classes
                     network = match.Network;
                 }
 
-                var nhrResponse = new NHRResponse
+                return new NHRResponse
                 {
                     Status = foundStatus,
                     Time = DateTime.Now,
@@ -121,15 +120,12 @@ namespace GarlaVia.Handler_Classes
                     Network = network
                 };
 
-                return nhrResponse;
-
 
             }
             catch (Exception ex)
             {
                 Logger.Error("Error in NHR_API_Handler.LookupNHRAPI: " + ex.Message,null,"LookupNHRAPI");
-                var apiError = new APIErrorResponse(500, "Internal Server Error " + ex.Message);
-                return apiError;
+                return new APIErrorResponse(500, "Internal Server Error " + ex.Message);
 
             }
         }

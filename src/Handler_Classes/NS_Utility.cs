@@ -527,7 +527,7 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
                     break;
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
 
         }
@@ -537,7 +537,6 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
 
     public static void GetRootNamespace(XmlDocument thisXmlDocument, DocumentInfo DocumentInfo)
     {
-        string theMethodName = "/GetRootNamespace";
         string status = "";
 
         try
@@ -574,10 +573,9 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
     public static string ERRORHandler_ErrorMessage(string classname, string methodname,
                                                         string TraceIt, string errorEx)
     {
-        string errorM = classname + "." + methodname
+        return classname + "." + methodname
                                 + " - TraceIt=" + TraceIt + " - Exception="
                                 + MakeXmlText(errorEx);
-        return errorM;
     }
 
     ///Evaluates if response is containing a validationMessageType node or errorMessageType node and composes the corresponding error
@@ -591,7 +589,7 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
             string responseNodeValue = responseAsXml.GetElementsByTagName("validationMessageType")[0].InnerText;
             // The code and message are taken from the first elements with those tag names anywhere
             // in the response.
-            if (responseNodeValue != String.Empty) return ErrorCodeTranslator(responseAsXml.GetElementsByTagName("code")[0].InnerText, responseAsXml.GetElementsByTagName("message")[0].InnerText); ;
+            if (responseNodeValue != String.Empty) return ErrorCodeTranslator(responseAsXml.GetElementsByTagName("code")[0].InnerText, responseAsXml.GetElementsByTagName("message")[0].InnerText);
         }
         catch { }
         try
@@ -843,7 +841,7 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
                         // exactly maxLengthAllowed source characters.
                         Preparedstring = Preparedstring.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
                         returnString = returnString + "<Node>" + Preparedstring + "</Node>";
-                        i = (i + maxLengthAllowed - 0);
+                        i = i + maxLengthAllowed;
                     }
                     // Here i is at least tjekCalc - maxLengthAllowed, so the condition always
                     // holds and the tail from i is always emitted. With 10 and 4 the tail is "ab"
@@ -893,8 +891,6 @@ public static string SerializeToXmlString<T>(T obj, string namespaceUri = "")
         StringBuilder stringBuilder = new StringBuilder();
         // Setup for error handling
         DateTime startTime = DateTime.Now;
-        string classname = "EDeliveryInvoker";
-        string methodname = "ConcatNode";
 
         string TraceIt = "";
 

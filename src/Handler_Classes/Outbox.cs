@@ -76,7 +76,6 @@ namespace GarlaVia.Handler_Classes
         public StandardBusinessDocument getOutboxElement(string uuid, bool bypassAPI)
         {
             Logger.Info($"{uuid}");
-            XmlDocument Response = new XmlDocument();
             XmlDocument doc = new XmlDocument();
             try
             {
@@ -91,8 +90,7 @@ namespace GarlaVia.Handler_Classes
                 // The raw document body is parsed as XML before being mapped, so a non-XML reply
                 // fails inside this try.
                 doc.LoadXml(GetElement(uuid, BoxType.Outbox));
-                StandardBusinessDocument sbd = SBDHandler.LoadDocument(doc);
-                return sbd;
+                return SBDHandler.LoadDocument(doc);
             }
             catch (Exception ex)
             {

@@ -40,7 +40,7 @@ namespace GarlaVia.Handler_Classes
         {
             GarlaVia.Object_Classes.UpdateStatusRequest request = new GarlaVia.Object_Classes.UpdateStatusRequest(newStatus);
             string requestBody = NS_Utility.SerializeToXmlString(request);
-            string result = Post($"inbox/" + uuid, requestBody);
+            Post($"inbox/" + uuid, requestBody);
             
         }
         public string GetElement(string uuid, BoxType box)

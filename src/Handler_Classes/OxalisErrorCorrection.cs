@@ -144,9 +144,6 @@ namespace GarlaVia.Handler_Classes
         /// </summary>
         public OxalisErrorLogEntry GetDocument(string status, GarlaVia.Object_Classes.listMessageResponseMessages message)
         {
-            var response = new List<GarlaVia.Object_Classes.listMessageResponseMessages>();
-            var errorLogEntries = new List<OxalisErrorLogEntry>();
-            var errorUuids = new List<string>();
             OxalisErrorLogEntry oxalisError;
             try
             {
@@ -191,7 +188,6 @@ namespace GarlaVia.Handler_Classes
                 // and PresumedId still use it; only the header is serialized from sbd.
                 sbd.payload = $"<payload> Placeholder </payload>";
 
-                SBDHandler sbdHandler = new SBDHandler();
                 // Receiver and Sender below keep only the text after the first "::":
                 // "scheme::0088:123" gives "0088:123" and "a::b::c" gives "b"; without "::" they
                 // become "Unknown Receiver" or "Unknown Sender". PresumedId can hold an "Error

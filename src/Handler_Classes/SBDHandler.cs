@@ -191,8 +191,6 @@ namespace GarlaVia.Handler_Classes
             {
                 XmlNode payloaddoc = GetElement(this.StandardBusinessDocument.payload);
 
-                doc.ImportNode(payloaddoc, true);
-
                 // Append the parsed payload to the main document
                 XmlNode importedNode = doc.ImportNode(payloaddoc, true);
                 // The payload becomes the last child of the root element; LoadDocument depends on
@@ -269,7 +267,7 @@ namespace GarlaVia.Handler_Classes
             try
             {
                 XDocument xmlDoc = XDocument.Parse(xmlString);
-                XNamespace elementNamespace = (XNamespace)cbcNameSpace;
+                XNamespace elementNamespace = cbcNameSpace;
 
                 var element = xmlDoc.Descendants(elementNamespace + elementName).FirstOrDefault();
 
@@ -323,7 +321,7 @@ namespace GarlaVia.Handler_Classes
                 // Element or attribute not found
                 return null;
             }
-            catch (Exception ex)
+            catch
             {
                 return null;
             }
@@ -341,8 +339,7 @@ namespace GarlaVia.Handler_Classes
             StringWriter sw = new StringWriter();
             XmlTextWriter tx = new XmlTextWriter(sw);
             myxml.WriteTo(tx);
-            string str = sw.ToString();
-            return str;
+            return sw.ToString();
         }
 
         
@@ -380,9 +377,6 @@ namespace GarlaVia.Handler_Classes
                 var payload = documentElement.LastChild;
 
                 StandardBusinessDocument retVal = new StandardBusinessDocument();
-
-                string Namespace = "http://www.unece.org/cefact/namespaces/StandardBusinessDocumentHeader";
-                XNamespace sbdhNS = (XNamespace)Namespace;
 
                 try
                 {

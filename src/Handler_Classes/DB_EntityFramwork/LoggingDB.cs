@@ -74,7 +74,6 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
         /// </summary>
         public string SelectDocument(string trackingId, string ReceiverEan)
         {
-            string document = "";
             try
             {
                 var selectedDocument = _context.TblDocuments.FirstOrDefault(d => d.TrackingId == trackingId && d.OriginalTo == ReceiverEan);
@@ -102,7 +101,6 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
         public string SelectDocument(string trackingId, string EAN, string direction)
         {
             Logger.Info(trackingId);
-            string document = "";
             try
             {
                 if (direction == "IN")

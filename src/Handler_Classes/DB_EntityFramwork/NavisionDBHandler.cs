@@ -4,6 +4,7 @@ using GarlaVia.Object_Classes;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 using System.Data;
+using System.Data.SqlTypes;
 using System.Text;
 using System.Xml;
 
@@ -85,7 +86,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             var nSTSExchange = new NsTsExchange
             {
                 Date = DateTime.Now.Date,
-                Time = new DateTime(1753, 1, 1).Add(DateTime.Now.TimeOfDay),
+                Time = SqlDateTime.MinValue.Value.Add(DateTime.Now.TimeOfDay),
                 Status = 1,
                 UserId = AppDomain.CurrentDomain.FriendlyName,
                 TrackingId = string.IsNullOrEmpty(transaction.TrackingInfo.ID) ? transaction.TrackingInfo.RefID : transaction.TrackingInfo.ID,
@@ -117,7 +118,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             var nSTSExchange = new NsTsExchange
             {
                 Date = System.DateTime.Now.Date,
-                Time = new DateTime(1753, 1, 1).Add(System.DateTime.Now.TimeOfDay),
+                Time = SqlDateTime.MinValue.Value.Add(System.DateTime.Now.TimeOfDay),
                 Status = 1,
                 UserId = AppDomain.CurrentDomain.FriendlyName,
                 TrackingId = originalTrackingId,
@@ -181,7 +182,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             var nSTSExchange = new NsTsExchange
             {
                 Date = System.DateTime.Now.Date,
-                Time = new DateTime(1753, 1, 1).Add(System.DateTime.Now.TimeOfDay),
+                Time = SqlDateTime.MinValue.Value.Add(System.DateTime.Now.TimeOfDay),
                 Status = 1,
                 UserId = string.Empty,
                 TrackingId = standardBusinessDocument.SBDH.DocumentIdentification.InstanceIdentifier,
@@ -276,7 +277,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
             var nSTSExchange = new NsTsExchange
             {
                 Date = SBDDate,
-                Time = new DateTime(1753, 1, 1).Add(SBDTime.TimeOfDay),
+                Time = SqlDateTime.MinValue.Value.Add(SBDTime.TimeOfDay),
                 Status = 1,
                 UserId = userId.ToUpper(),
                 TrackingId = trackingId,
@@ -556,7 +557,7 @@ namespace GarlaVia.Handler_Classes.DB_EntityFramwork
 
                 // The stored stack trace is the note followed by the UTF-8 text of the incoming
                 // bytes. With neither present it is an empty byte array.
-                var stacktrace = messageIDErrorMessage + (entry.Stacktrace != null ? Encoding.UTF8.GetString(entry.Stacktrace)! : string.Empty);
+                var stacktrace = messageIDErrorMessage + (entry.Stacktrace != null ? Encoding.UTF8.GetString(entry.Stacktrace) : string.Empty);
                 var stacktraceBytes = Encoding.UTF8.GetBytes(stacktrace);
                 if (status == "ERROR")
                 {
